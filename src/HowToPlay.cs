@@ -293,8 +293,8 @@ namespace Renrovia
                 // Column and row wrap around. The double modulo keeps -1 from turning negative, so
                 // moving left from column 0 gives column 4.
                 if (dx != 0) col = ((col + dx) % Cols + Cols) % Cols;
-                // dy is subtracted because a positive NavY means up, and rows count downwards.
-                if (dy != 0) row = ((row - dy) % rows + rows) % rows;
+                // dy is added because a negative NavY means up, and rows count downwards.
+                if (dy != 0) row = ((row + dy) % rows + rows) % rows;
                 // In a partial last row, a wrap into an empty slot lands on the last card instead.
                 int ni = Mathf.Min(n - 1, row * Cols + col);
                 if (ni != sel) { sel = ni; Sfx?.Invoke("ui_move", 0.5f); }

@@ -74,12 +74,12 @@ namespace Renrovia
         /// <summary>
         /// Indexed by a section tier of 0–3.
         /// </summary>
-        public static readonly float[] TierSpeeds;
+        public static readonly float[] TierSpeeds = { 7f, 8f, 9.2f, 10.2f };
 
         /// <summary>Flips the flight targets upside down.</summary>
         public static bool Mirror;
 
-        public static readonly string[] TierNames;
+        public static readonly string[] TierNames = { "slow", "steady", "fast", "fastest" };
 
         static readonly ConditionalWeakTable<SongMap, Dictionary<string, double>> cueNumCache =
             new ConditionalWeakTable<SongMap, Dictionary<string, double>>();

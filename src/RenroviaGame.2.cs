@@ -558,7 +558,7 @@ namespace Renrovia
                 ev.SetEnv(ec, Color.Lerp(ec, pal.Primary, 0.25f));
                 ev.SetGhost(i == 0 ? 0.55f : 0.35f);
                 ev.ScrollSpeed = (float)Level.SpeedAt(Flight.ToTime(echoSim.Step));
-                ev.Pose(new Vector2(dx, dy), (float)echoSim.Bird.Vy, (float)echoSim.Bird.Grav, echoSim.Bird.Mini, dt, kick * 0.5f);
+                ev.Pose(new Vector2(dx, dy), (float)echoSim.Bird.Vy, echoSim.Bird.Grav, echoSim.Bird.Mini, dt, kick * 0.5f);
             }
         }
 

@@ -248,7 +248,7 @@ namespace Renrovia
                 if (levelEntry != null && !string.IsNullOrEmpty(levelEntry.id))
                 {
                     if (DailyRemix.Active && !CustomSong.Active) return DailyRemix.SaveId(levelEntry.id);
-                    return ZenMode ? levelEntry.id + ".zen" : levelEntry.id;
+                    return ZenMode && !StoryForcesZen(levelEntry.id) ? levelEntry.id + ".zen" : levelEntry.id;
                 }
                 return "bitrush";
             }
@@ -433,7 +433,7 @@ namespace Renrovia
                 if (DailyRemix.Active)
                 {
                     int ds = DailyRemix.Seed(levelEntry.id);
-                    int fitted = LevelRater.BestSeed(map, 6, null, wide: true, seedBase: ds);
+                    int fitted = LevelRater.BestSeed(map, 6, null, remix: true, remixBase: ds);
                     Level = LevelGen.Build(map, fitted != 0 ? fitted : ds, true, true);
                 }
                 else if (LevelCatalog.IsVersion(levelEntry.id))
@@ -442,7 +442,7 @@ namespace Renrovia
                     uint h = 2166136261u;
                     foreach (char c in levelEntry.id) { h = (h ^ c) * 16777619u; }
                     int vs = (int)(h & 0x3FFFFFFF) | 1;
-                    int fit = LevelRater.BestSeed(map, 6, null, wide: true, seedBase: vs);
+                    int fit = LevelRater.BestSeed(map, 6, null, remix: true, remixBase: vs);
                     Level = LevelGen.Build(map, fit != 0 ? fit : vs, true, true);
                 }
                 else
@@ -633,7 +633,7 @@ namespace Renrovia
 
             snd.Rate = 1.0;
             int startStep = Level.StepAtBar(DemoStartBar);
-            Sim.Reset(startStep);
+            Sim.Reset(startStep, 0);
             Sim.Autopilot = true;
             Sim.Invincible = true;
             if (!ManualClock) snd.PlayFrom(Flight.ToTime(startStep), 0.12);

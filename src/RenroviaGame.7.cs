@@ -88,7 +88,7 @@ namespace Renrovia
                 case 1:
                     // In practice, restart returns to the checkpoint through Respawn; otherwise
                     // the whole run starts over.
-                    if (practice) Respawn(); else StartRun(false);
+                    if (practice) Respawn(); else StartRun(false, false);
                     break;
                 case 2: StartRun(!practice, true); break;
                 case 3: optionsOpen = true; optSel = 0; break;
@@ -123,7 +123,7 @@ namespace Renrovia
                 switch (e.Type)
                 {
                     case SimEventType.Flap:
-                        dove.OnFlap();
+                        dove.OnFlap(false);
                         Fx.Burst(pos + new Vector2(-0.15f, -0.05f * Sim.Bird.Grav), 4, Gfx.WithA(Color.white, 0.85f), 1.5f, 3.5f, 0.45f, 0.13f, Shape.Triangle, 3f, 4f * Sim.Bird.Grav,
                             Sim.Bird.Grav > 0 ? 220f : 140f, 70f, false, false);
                         Fx.Shockwave(pos, Gfx.WithA(pal.Primary, 0.3f), 0.15f, 0.8f, 0.22f);

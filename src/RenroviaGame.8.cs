@@ -239,7 +239,7 @@ namespace Renrovia
             world.BeatPhase = (float)(map.ToBeat(t) - System.Math.Floor(map.ToBeat(t)));
             world.Energy = energy;
             world.Now = clock;
-            world.Tick(cx, camY, ortho, aspect, t, dt, partyRun ? PartyDisplayUsed() : Sim.Used, px);
+            world.Tick(cx, camY, ortho, aspect, t, dt, partyRun ? PartyDisplayUsed() : Sim.Used, px, flipped);
             BossTick(t, dt);
             // The flock gathers into a murmuration while a murmuration piece is playing.
             {

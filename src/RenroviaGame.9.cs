@@ -40,8 +40,8 @@ namespace Renrovia
 
     private sealed class Lesson { public double Bar; public string Title; public string[] Body; public string Reminder; public bool Slow; }
 
-    private enum State { Title, Playing, Dead, Complete, Paused }
+    private enum State { Title, Playing, Dead, Complete, Paused, Idle = Title }
 
-    private enum CustomState { Idle, Loading, Analyzing, Failed }
+    private enum CustomState { Idle, None = Idle, Loading, Analyzing, Failed }
   }
 }

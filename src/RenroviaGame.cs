@@ -36,13 +36,8 @@ namespace Renrovia
         private const string PrefSfx = "Renrovia.SfxVol";
         bool optionsOpen;
         int optSel;
-        static readonly string[] OptionKeys = { "Renrovia.AvOffsetMs", "Renrovia.Rumble", "Renrovia.SfxVol",
-            "Renrovia.MusicVol",
-            "Renrovia.LowLatency", "Renrovia.LowLatency.v2",
-            "Wbg.QuietHours", "Wbg.QuietStart", "Wbg.QuietEnd",
-            "Wbg.WindDown", "Wbg.WindDownStart", "Wbg.WindDownEnd",
-            "Wbg.Caps", "Wbg.SessionMax",
-            "Wbg.RetryPauseAt", "Wbg.RetryPauseMin" };
+        static readonly string[] OptionKeys = { "music", "effects", "pickups", "sync", "rumble", "display", "glow",
+            "latency", "fps", "flashes", "shake", "hazards", "journey", "back" };
 
         // ───────────────────────────── systems ─────────────────────────────
         PostFX post;
@@ -104,7 +99,7 @@ namespace Renrovia
         int pHarmonyCount;
         string[] partyLines;
         bool partySeriesOver;
-        static readonly int[] BotJitters;
+        static readonly int[] BotJitters = { 2, 4, 6, 8 };
         static readonly Dictionary<string, List<float>> practiceDeaths = new Dictionary<string, List<float>>();
 
         // ───────────────────────────── run data ─────────────────────────────
@@ -163,19 +158,17 @@ namespace Renrovia
         int zenSongBreaths;
         bool zenLaunching;
 
-        public static float ExportOrthoScale;
+        public static float ExportOrthoScale = 1f;
 
         public double ManualSongTime;
 
         static readonly string[] TitleMenu =
         {
-            "FLY FIRST SEASON", "JUST FLY", "THIS ISLAND", "FRIENDS, TOGETHER", "HELP ME READ",
-            "SEE HOW I FLEW", "FLYING FREE", "DOVE SCHOOL", "AMBIENT DRIFT", "FLIGHT JOURNAL", "ALL SONGS",
-            UnavailableMenuChoice.Label, CustomItem, "MAKE MY OWN SONG", "OPTIONS", "HOW TO PLAY", "QUIT",
+            "PLAY", "PRACTICE", "ALL SONGS", "PARTY", "ZEN", "CARDS",
+            CustomItem, "OPTIONS", "HOW TO PLAY", "ACHIEVEMENTS", "CREDITS", "QUIT",
         };
 
         const string CustomItem = "CUSTOM SONG";
-        enum CustomState { None, Picking, Analyzing, Ready, Error }
         CustomState customState;
         volatile float customProgress;
         Task<(SongMap map, Level level)> customTask;
@@ -187,9 +180,8 @@ namespace Renrovia
 
         static readonly string[] TitleMenuNoQuit =
         {
-            "FLY FIRST SEASON", "JUST FLY", "THIS ISLAND", "FRIENDS, TOGETHER", "HELP ME READ",
-            "SEE HOW I FLEW", "FLYING FREE", "DOVE SCHOOL", "AMBIENT DRIFT", "FLIGHT JOURNAL", "ALL SONGS",
-            UnavailableMenuChoice.Label, CustomItem, "MAKE MY OWN SONG", "OPTIONS", "HOW TO PLAY",
+            "PLAY", "PRACTICE", "ALL SONGS", "PARTY", "ZEN", "CARDS",
+            CustomItem, "OPTIONS", "HOW TO PLAY", "ACHIEVEMENTS", "CREDITS",
         };
 
         bool autotest;
@@ -250,23 +242,38 @@ namespace Renrovia
         SpriteRenderer stripNow;
         SpriteRenderer stripBack;
         Rect stripRect;
-        static readonly Lesson[] SchoolLessons;
+        // The flight_school song teaches one thing at a time, at the bars where its map brings it in.
+        static readonly Lesson[] SchoolLessons =
+        {
+            new Lesson { Bar = 1, Title = "FLAP", Slow = true, Reminder = "FLAP ON THE BEAT",
+                Body = new[] { "TAP TO FLAP. LET GO TO FALL.", "ONE FLAP ON EVERY BEAT KEEPS THE DOVE LEVEL." } },
+            new Lesson { Bar = 4, Title = "KICK GATES", Reminder = "FLY THROUGH THE GAPS",
+                Body = new[] { "THE GAPS LAND ON THE KICK DRUM.", "FLAP WITH THE MUSIC AND THE GAPS LINE UP FOR YOU." } },
+            new Lesson { Bar = 8, Title = "COINS AND SAWS", Reminder = "GOLD IS GOOD. RED IS DANGER.",
+                Body = new[] { "GOLD COINS SIT OFF THE EASY LINE.", "RED SAWS ARE DANGER. STEER CLEAR." } },
+            new Lesson { Bar = 13, Title = "SMALL DOVE", Slow = true, Reminder = "SHORT, QUICK TAPS",
+                Body = new[] { "THROUGH A PURPLE PORTAL THE DOVE GETS SMALL AND LIGHT.", "A GREEN PORTAL MAKES YOU BIG AGAIN." } },
+            new Lesson { Bar = 20, Title = "GRAVITY FLIP", Slow = true, Reminder = "FLAPS PUSH YOU DOWN",
+                Body = new[] { "THROUGH A YELLOW PORTAL YOU FALL UP.", "A BLUE PORTAL TURNS YOU BACK." } },
+            new Lesson { Bar = 26, Title = "SWOOP", Slow = true, Reminder = "HOLD TO CLIMB. LET GO TO DIVE.",
+                Body = new[] { "AN ORANGE PORTAL STARTS A SWOOP.", "DON'T TAP. HOLD AND RELEASE." } },
+        };
         float schoolCardAge;
         const float SlowIn = 0.9f;
         const float SlowHold = 2.6f;
         const float SlowOut = 1f;
         const double SlowRate = 0.3;
         const double SlowLeadBars = 1.25;
-        static readonly bool SchoolTestArg;
+        static readonly bool SchoolTestArg = Environment.GetEnvironmentVariable("RENROVIA_SCHOOL_TEST") == "1";
         float schoolSlowT;
         const double RetryCardSecs = 2.4;
         bool retryLogged;
         bool schoolTestFell;
-        readonly SpriteRenderer[] boltLines = new SpriteRenderer[9 * 24];
+        SpriteRenderer[] boltLines;
         int boltLo;
-        readonly SpriteRenderer[] wireLines = new SpriteRenderer[8 * 14];
-        readonly SpriteRenderer[] wireGlows = new SpriteRenderer[8 * 16];
-        readonly SpriteRenderer[] guideDots = new SpriteRenderer[7];
+        SpriteRenderer[] wireLines;
+        SpriteRenderer[] wireGlows;
+        SpriteRenderer[] guideDots;
         SpriteRenderer letterGlow;
         SpriteRenderer letterPaper;
         SpriteRenderer beacon;
@@ -280,7 +287,7 @@ namespace Renrovia
         SpriteRenderer featherSig;
         Vector2 featherSigPos;
         float storyReturnTimer;
-        readonly SpriteRenderer[] ferris = new SpriteRenderer[7];
+        SpriteRenderer[] ferris;
         static readonly string[] TierPlain = { "easy", "medium", "hard", "harder", "super", "insane" };
 
         // ───────────────────── boss presence ────────

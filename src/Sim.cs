@@ -13,6 +13,7 @@ namespace Renrovia
         Gate, Saw, Orb, Ring, GravityPortal, SizePortal, SpeedPortal,
         Note, Coin, Checkpoint, Finish, SwoopPortal
         , Bolt
+        , Essentia, Flock, Drop, Spike
     }
 
     public struct Bird

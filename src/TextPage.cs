@@ -518,7 +518,7 @@ namespace Renrovia
                 if (l == null || l.id == null || LevelCatalog.IsVersion(l.id) || l.id.EndsWith("_auto", StringComparison.Ordinal)) continue;
                 // A song counts once, however many charts are written for it.
                 if (!creditedMusic.Add(l.music ?? l.id)) continue;
-                if (ArtistLinks.IsVorath(l.artist)) vorath.Add(l);
+                if (ArtistLinks.IsPelmevo(l.artist)) vorath.Add(l);
                 else unclisted++;
             }
             L.Add(new Line("MUSIC", Style.Heading));

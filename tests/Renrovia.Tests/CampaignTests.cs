@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Renrovia;
+using UnityEngine;
+using Xunit;
+
+namespace Renrovia.Tests
+{
+    // The shipped catalog and campaign; each test starts a fresh save with the song locks on.
+    public class CampaignTests : IDisposable
+    {
+        readonly string home = Directory.CreateTempSubdirectory("renrovia-campaign-").FullName;
+
+        public CampaignTests()
+        {
+            EngineLoop.Reset(home);
+            Progress.Load();
+            Campaign.AllOpen = false;
+        }
+
+        public void Dispose() { Directory.Delete(home, true); }
+
+        // A normal clear as the game records it at the finish.
+        static void Clear(string id, int coins = 0) =>
+            Progress.RunCleared(id, false, new RunStats { CoinMask = coins, Percent = 1f, Clean = true });
+
+        static string Locked(string id) => Campaign.Status(id).Locked ? Campaign.Status(id).Reason : null;
+
+        [Fact]
+        public void CatalogAndCampaignLoad_AndEveryEntryBuildsALevelItsMusicCovers()
+        {
+            LevelCatalog catalog = LevelCatalog.Load();
+            WorldData[] worlds = Campaign.Data.worlds;
+            Assert.True(worlds.Length > 0);
+            foreach (WorldData w in worlds)
+            {
+                // Every id a world names is in the catalog.
+                int named = w.songs.Length + w.hidden.Length + (w.boss != null ? 1 : 0) + (w.interlude != null ? 1 : 0);
+                Assert.Equal(named, Campaign.SongsOf(w, true).Count);
+            }
+            // The worlds and songs the code ties its set pieces to.
+            foreach (string id in new[] { "first_light", "home", "hollow", "carnival", "stillwater", "tidelands", "night_drive", "storm" })
+                Assert.Contains(worlds, w => w.id == id && !w.secret && w.boss != null);
+            foreach (string id in new[] { "flight_school", "a_letter_sealed_in_salt", "home_is_here", "horizon_home", "obliterate", "seagulls", "feather", "no_escape" })
+                Assert.NotNull(catalog.Find(id));
+            Assert.Contains(worlds, w => w.calm);
+            Assert.Contains(worlds, w => w.secret);
+
+            // As Boot builds a song with the default cards.
+            LevelGen.Tier = 1; LevelGen.Featherweight = false; LevelGen.Mirror = false;
+            foreach (LevelEntry e in catalog.levels)
+            {
+                SongMap map = LevelCatalog.LoadMap(e);
+                Level level = LevelGen.Build(map, 20261113);
+                Assert.True(LevelGen.Verify(level), e.id);
+                Assert.True(level.FinishStep > level.ControlStep, e.id);
+                Assert.True(LevelCatalog.LoadMusic(e).length >= map.duration, e.id);
+            }
+            Assert.Equal("school", LevelCatalog.LoadMap(catalog.Find("flight_school")).plan.source);
+        }
+
+        [Fact]
+        public void SongLocks_OpenInOrder_AsSongsAreCleared()
+        {
+            WorldData[] worlds = Campaign.Data.worlds;
+            WorldData first = worlds[0], next = worlds[1];
+            string[] s = first.songs;
+
+            // Two songs of slack, the boss after them, the interlude after the boss; hidden songs
+            // are never locked, and the next world waits for this one.
+            Assert.Null(Locked(s[0]));
+            Assert.Null(Locked(s[1]));
+            Assert.Equal("CLEAR THE SONGS BEFORE IT", Locked(s[2]));
+            Assert.Equal("CLEAR 3 MORE IN " + first.name, Locked(first.boss));
+            Assert.Equal("AFTER THE BOSS", Locked(first.interlude));
+            Assert.Null(Locked(first.hidden[0]));
+            Assert.Equal("FINISH THE WORLD BEFORE " + next.name, Locked(next.songs[0]));
+
+            Clear(s[0]);
+            Assert.Null(Locked(s[2]));
+            Assert.Equal("CLEAR 2 MORE IN " + first.name, Locked(first.boss));
+            Clear(s[1]);
+            Clear(s[2]);
+            Assert.Null(Locked(first.boss));
+            Assert.NotNull(Locked(next.songs[0]));
+            Clear(first.boss);
+            Assert.Null(Locked(first.interlude));
+
+            // From there each world opens once the boss of the world before it is cleared.
+            var open = new List<WorldData>();
+            for (int wi = 1; wi < worlds.Length; wi++)
+            {
+                WorldData w = worlds[wi];
+                if (w.secret) continue;
+                Assert.Null(Locked(w.songs[0]));
+                foreach (string id in w.songs) Clear(id);
+                if (w.boss != null)
+                {
+                    Assert.Null(Locked(w.boss));
+                    Clear(w.boss);
+                }
+                foreach (string id in Campaign.SongsOf(w)) Assert.Null(Locked(id));
+                open.Add(w);
+            }
+            Assert.Contains(open, w => w.calm);
+        }
+
+        [Fact]
+        public void SecretWorld_OpensWhenEveryLetterIsFound()
+        {
+            WorldData secret = Array.Find(Campaign.Data.worlds, w => w.secret);
+            var letters = new List<string>();
+            foreach (WorldData w in Campaign.Data.worlds) if (!string.IsNullOrEmpty(w.letter)) letters.Add(w.letter);
+            Assert.Equal(letters.Count, Campaign.LettersTotal());
+            Assert.True(letters.Count > 1);
+
+            // A letter counts once all three of its song's coins are banked.
+            Clear(letters[0], 3);
+            Assert.Equal(0, Campaign.LettersFound());
+            foreach (string id in letters.GetRange(0, letters.Count - 1)) Clear(id, 7);
+            Assert.Equal("FIND THE HIDDEN LETTERS", Locked(secret.songs[0]));
+
+            Clear(letters[letters.Count - 1], 7);
+            Assert.Equal(letters.Count, Campaign.LettersFound());
+            Assert.Null(Locked(secret.songs[0]));
+            Assert.Equal("CLEAR " + secret.songs.Length + " MORE IN " + secret.name, Locked(secret.boss));
+        }
+    }
+}

@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Renrovia;
+using UnityEngine;
+using Xunit;
+
+namespace Renrovia.Tests
+{
+    // The clear card as the game fills it: the ClearInfo from Progress.RunCleared and the unlocks
+    // drained by Achievements.TakeNew, shown under an orthographic camera.
+    public class ResultsScreenTests : IDisposable
+    {
+        readonly string home = Directory.CreateTempSubdirectory("renrovia-results-").FullName;
+        readonly ResultsScreen results;
+        readonly List<string> sounds = new List<string>();
+        readonly List<Achievements.Def> newAch = new List<Achievements.Def>();
+
+        static readonly RunStats Run = new RunStats
+            { Notes = 300, NoteCount = 312, BestStreak = 120, CoinMask = 5, Percent = 1f, Doves = 3, Clean = true };
+
+        public ResultsScreenTests()
+        {
+            EngineLoop.Reset(home);
+            Gfx.Init();
+            Progress.Load();
+            Achievements.TakeNew();
+            var cam = new GameObject("Camera").AddComponent<Camera>();
+            cam.orthographic = true;
+            cam.orthographicSize = 6.2f;
+            results = ResultsScreen.Create(cam);
+            results.Sfx = (n, v) => sounds.Add(n);
+        }
+
+        public void Dispose() { Directory.Delete(home, true); }
+
+        string[] Shown() => results.GetComponentsInChildren<BlockText>(false).Select(b => b.Text).ToArray();
+
+        // Clears the song as the game does and shows the card with what it reports.
+        void Clear(bool practice = false, bool journey = true, bool zen = false, int attempts = 4)
+        {
+            var info = Progress.RunCleared("bitrush", practice, Run);
+            results.Show(new ResultsScreen.Data
+            {
+                Practice = practice, SongTitle = "Bit Rush", Notes = Run.Notes, NoteCount = Run.NoteCount,
+                BestStreak = Run.BestStreak, DovesHome = Run.Doves, Journey = journey, Extra = null,
+                CoinMask = Run.CoinMask, Attempts = attempts, Zen = zen, Clear = info,
+                Pal = Palette.Make("201040", "080410", "66e0ff", "ff66cc", "3040a0"),
+                NewAchievements = Achievements.TakeNew(newAch)
+            });
+        }
+
+        [Fact]
+        public void FirstClear_ShowsTheRunsFiguresAndEverythingItEarned()
+        {
+            Clear();
+            results.Skip();
+            Assert.Equal(new[]
+            {
+                "CLEAR", "BIT RUSH", "NOTES 300 / 312   96%   A", "BEST STREAK 120", "DOVES HOME 3",
+                "COINS 2/3   +2 BANKED", "ATTEMPT 4",
+                "FIRST CLEAR", "NEW BEST ACCURACY", "NEW GRADE A", "NEW BEST DOVES", "FIRST CLEAN CLEAR",
+                "* FIRST FLIGHT", "* HALFWAY THERE", "* TOUCHDOWN", Controls.ContinuePrompt,
+            }, Shown());
+        }
+
+        [Fact]
+        public void Lines_StrokeInOneByOne_ReadyOnlyWhenAllAreIn_AndSkipShowsAllAtOnce()
+        {
+            Clear();
+            EngineLoop.Frame();
+            Assert.Equal(new[] { "CLEAR" }, Shown());
+            Assert.Equal(new[] { "ui_move" }, sounds);
+            Assert.False(results.Ready);
+
+            int frames = 1;
+            while (!results.Ready && frames < 600) { EngineLoop.Frame(); frames++; }
+            // Sixteen lines, 0.14 s apart, the last taking 0.3 s to stroke in: 2.4 seconds.
+            Assert.InRange(frames, 143, 146);
+            Assert.Equal(16, Shown().Length);
+            Assert.Equal(16, sounds.Count);
+            Assert.Equal(8, sounds.Count(s => s == "coin"));
+
+            Clear();
+            Assert.Empty(Shown());
+            Assert.False(results.Ready);
+            results.Skip();
+            Assert.True(results.Ready);
+            Assert.Equal(9, Shown().Length);
+
+            results.Hide();
+            Assert.False(results.Visible);
+            Assert.Empty(Shown());
+        }
+
+        [Fact]
+        public void RepeatClear_ShowsNoNewsItDidNotEarn()
+        {
+            Clear();
+            Clear(journey: false);
+            results.Skip();
+            Assert.Equal(new[]
+            {
+                "CLEAR", "BIT RUSH", "NOTES 300 / 312   96%   A", "BEST STREAK 120", "DOVES HOME 3",
+                "COINS 2/3", "ATTEMPT 4", Controls.ContinuePrompt,
+            }, Shown());
+        }
+
+        [Fact]
+        public void PracticeAndZen_ShowWhatFitsThem()
+        {
+            Clear(practice: true, journey: false);
+            results.Skip();
+            Assert.Equal(new[]
+            {
+                "PRACTICE CLEAR", "BIT RUSH", "NOTES 300 / 312   96%", "BEST STREAK 120", "DOVES HOME 3",
+                "COINS 2/3", "ATTEMPT 4", "* FIRST FLIGHT", "* REHEARSAL", Controls.ContinuePrompt,
+            }, Shown());
+
+            Clear(journey: false, zen: true, attempts: 2);
+            results.Skip();
+            Assert.Contains("FLOWN", Shown());
+            Assert.Contains("FALLS 2", Shown());
+            Assert.DoesNotContain("ATTEMPT 2", Shown());
+        }
+    }
+}
