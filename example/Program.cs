@@ -1,15 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Renrovia;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 
 // The start: does the engine's part and no more. It loads the game's scene in the engine stand-in
-// (so the game boots itself as the engine boots it), runs frames on the stand-in's clock and feeds
+// (so the game boots itself as the engine boots it), runs 60 frames a second in real time and feeds
 // the key presses read from standard input, one a line:
 //   space        tap a key (an Input System key name, or a control path such as <Mouse>/leftButton)
 //   space 0.5    hold a key for that many seconds
@@ -28,7 +30,8 @@ static class Program
         for (int i = 0; i + 1 < args.Length; i++) if (args[i] == "--scene") scene = args[i + 1];
 
         EngineLoop.DataPath = Path.Combine(AppContext.BaseDirectory, "Resources");
-        string save = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Renrovia");
+        string save = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "Renrovia");
         Directory.CreateDirectory(save);
         EngineLoop.Reset(save);
         // The platform hands the game its board service; this one keeps the boards in a file.
@@ -36,7 +39,7 @@ static class Program
 
         EngineLoop.LoadScene(scene);
         if (scene == "Title") BuildTitle();
-        EngineLoop.Frame(Dt);
+        Run(Dt);
         string line;
         while (!EngineLoop.HasQuit && (line = Console.ReadLine()) != null)
         {
@@ -44,19 +47,35 @@ static class Program
             if (w.Length == 0 || w[0].StartsWith("#")) continue;
             if (float.TryParse(w[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float wait))
             {
-                EngineLoop.Run(wait, Dt);
+                Run(wait);
                 continue;
             }
             var key = InputSystem.FindControl(w[0].Contains("/") ? w[0] : "<Keyboard>/" + w[0]) as ButtonControl;
             if (key == null) { Console.Error.WriteLine("no such key: " + w[0]); continue; }
             float hold = w.Length > 1 && float.TryParse(w[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float h) ? h : 0f;
             key.Press();
-            EngineLoop.Run(Math.Max(hold, Dt), Dt);
+            Run(Math.Max(hold, Dt));
             key.Release();
-            EngineLoop.Frame(Dt);
+            Run(Dt);
         }
         Application.Quit();
         return 0;
+    }
+
+    static readonly Stopwatch wall = Stopwatch.StartNew();
+    static double clock, idle;
+
+    /// <summary>Frames for that many seconds, each let out no sooner than the wall clock reaches
+    /// it; time spent waiting for input is not made up.</summary>
+    static void Run(float seconds)
+    {
+        idle = Math.Max(idle, wall.Elapsed.TotalSeconds - clock);
+        for (double end = clock + seconds - 1e-9; clock < end && !EngineLoop.HasQuit; clock += Dt)
+        {
+            EngineLoop.Frame(Dt);
+            int ahead = (int)((clock + Dt + idle - wall.Elapsed.TotalSeconds) * 1000);
+            if (ahead > 0) Thread.Sleep(ahead);
+        }
     }
 
     /// <summary>

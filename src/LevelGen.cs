@@ -776,7 +776,7 @@ namespace Renrovia
 
         /// <summary>True for hand-made plans and the BIT RUSH songs, which
         /// keep the original generator rules.</summary>
-        static bool ClassicRisers(SongMap map)
+        internal static bool ClassicRisers(SongMap map)
         {
             // Anything not auto-planned keeps the classic rules, as do titles starting "BIT RUSH".
             if (map.plan == null || map.plan.source != "auto") return true;

@@ -62,9 +62,8 @@ namespace Renrovia
 
         private SongLook(SongMap map, bool lanes)
         {
-            // The same test as LevelGen's classic rules: not auto-planned, or a BIT RUSH title.
-            Classic = map == null || map.plan == null || map.plan.source != "auto"
-                || (map.title ?? "").StartsWith("BIT RUSH");
+            // Songs on LevelGen's classic rules keep the classic look.
+            Classic = map == null || LevelGen.ClassicRisers(map);
             if (Classic) return;
             Calm = MusicShape.IsCalm(map);
 

@@ -99,9 +99,6 @@ namespace UnityEngine
             while (!HasQuit && Time.clock < end - 1e-9) Frame(dt);
         }
 
-        /// <summary>The window gains or loses focus: OnApplicationFocus(hasFocus) on every live behaviour.</summary>
-        public static void SetFocus(bool hasFocus) => SendToAll("OnApplicationFocus", hasFocus);
-
         static bool Ticks(MonoBehaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy;
 
         /// <summary>Destroys every scene object except DontDestroyOnLoad ones, then raises sceneLoaded.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Renrovia;
 using UnityEngine;
 using Xunit;
@@ -58,6 +59,41 @@ namespace Renrovia.Tests
                 Assert.True(LevelCatalog.LoadMusic(e).length >= map.duration, e.id);
             }
             Assert.Equal("school", LevelCatalog.LoadMap(catalog.Find("flight_school")).plan.source);
+        }
+
+        /// <summary>The first world's interlude, which the story always flies as zen, picked in the song
+        /// select and flown to its end by the autopilot: the clear is the song's own, so the campaign
+        /// counts it and the song list brings its B-side.</summary>
+        [Fact]
+        public void Interlude_FlownInTheRunningGame_CountsItsClearForTheCampaign()
+        {
+            string id = Campaign.Data.worlds[0].interlude;
+            string title = LevelCatalog.Load().Find(id).title;
+            Game.Boot();
+            Game.Wait(0.5f);
+            Game.Tap("enter");
+            Game.Wait(0.5f);
+            Game.Tap("e");
+            var select = (SongSelect)Game.Field("songSelect");
+            for (int i = 0; i < 10 && select.Chosen.id != id; i++) Game.Tap("downArrow");
+            Game.Tap("space");
+
+            // The scene reloads into the song and the run starts as zen.
+            Assert.Equal(id, ((LevelEntry)Game.Field("levelEntry")).id);
+            Assert.Equal("Playing", Game.State);
+            Assert.True(RenroviaGame.ZenMode);
+            Game.Current.Sim.AutoUntil = int.MaxValue;
+            for (int i = 0; i < 200 && !Game.Shows(Controls.ContinuePrompt); i++) Game.Wait(0.5f);
+            Assert.Equal("Complete", Game.State);
+            Assert.Equal(1, Progress.Peek(id).clears);
+            Assert.DoesNotContain(Progress.Data.levels, r => r.id == id + ".zen");
+
+            // The calm card takes a press once it has faded in; the song select opens.
+            Game.Wait(1f);
+            Game.Tap("space");
+            string[] shown = Game.Texts();
+            Assert.Equal(new[] { title, "CLEAR   COINS 3/3", title + "  B-SIDE" },
+                shown.Skip(Array.IndexOf(shown, title)).Take(3));
         }
 
         [Fact]

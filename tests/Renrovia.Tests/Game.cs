@@ -22,6 +22,7 @@ namespace Renrovia.Tests
             Directory.CreateDirectory(save);
             EngineLoop.Reset(save);
             Progress.Load();
+            Achievements.TakeNew(null);   // nothing left queued by an earlier test's game
             EngineLoop.LoadScene("Renrovia");
             EngineLoop.Frame(Dt);
             return Current;

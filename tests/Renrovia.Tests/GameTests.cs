@@ -22,7 +22,7 @@ namespace Renrovia.Tests
         }
 
         /// <summary>PLAY opens the song select on the loaded song; a second press flies it.</summary>
-        static RenroviaGame StartFromTheTitle()
+        internal static RenroviaGame StartFromTheTitle()
         {
             var game = Game.Boot();
             Game.Wait(0.5f);

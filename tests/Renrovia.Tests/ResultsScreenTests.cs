@@ -51,18 +51,39 @@ namespace Renrovia.Tests
             });
         }
 
+        /// <summary>BIT RUSH from the title, flown to its end by the autopilot as -autotest flies it.</summary>
         [Fact]
-        public void FirstClear_ShowsTheRunsFiguresAndEverythingItEarned()
+        public void ClearInTheRunningGame_ShowsTheRunsFigures_APressShowsThemAll_TheNextOpensTheSongSelect()
         {
-            Clear();
-            results.Skip();
+            var game = GameTests.StartFromTheTitle();
+            game.Sim.AutoUntil = int.MaxValue;
+            var card = (ResultsScreen)Game.Field("results");
+            for (int i = 0; i < 400 && !card.Visible; i++) Game.Wait(0.5f);
+
+            Assert.Equal("Complete", Game.State);
+            Assert.False(card.Ready);
+            int n = game.Level.NoteCount, doves = ((Flock)Game.Field("flock")).Count;
+            Assert.Equal(n, game.Sim.Notes);
+            Game.Tap("space");
+            Assert.True(card.Ready);
+            string[] shown = Game.Texts();
             Assert.Equal(new[]
             {
-                "CLEAR", "BIT RUSH", "NOTES 300 / 312   96%   A", "BEST STREAK 120", "DOVES HOME 3",
-                "COINS 2/3   +2 BANKED", "ATTEMPT 4",
-                "FIRST CLEAR", "NEW BEST ACCURACY", "NEW GRADE A", "NEW BEST DOVES", "FIRST CLEAN CLEAR",
-                "* FIRST FLIGHT", "* HALFWAY THERE", "* TOUCHDOWN", Controls.ContinuePrompt,
-            }, Shown());
+                "CLEAR", "BIT RUSH", $"NOTES {n} / {n}   100%   S", $"BEST STREAK {n}", $"DOVES HOME {doves}",
+                "COINS 3/3   +3 BANKED", "ATTEMPT 1",
+                "FIRST CLEAR", "NEW BEST ACCURACY", "NEW GRADE S", "NEW BEST DOVES",
+                "* FIRST FLIGHT", "* HALFWAY THERE", "* TOUCHDOWN", "* S RANK", "* UNBROKEN", "* TREASURE HUNTER",
+                Controls.ContinuePrompt,
+            }, shown.Skip(Array.IndexOf(shown, "CLEAR")));
+            Assert.Equal(1, Progress.Peek("bitrush").clears);
+
+            Game.Tap("space");
+            Assert.False(card.Visible);
+            Assert.Equal("Title", Game.State);
+            var select = (SongSelect)Game.Field("songSelect");
+            Assert.True(select.IsOpen);
+            Assert.Equal("bitrush", select.Chosen.id);
+            Assert.Contains("CLEAR   COINS 3/3", Game.Texts());
         }
 
         [Fact]
@@ -79,6 +100,8 @@ namespace Renrovia.Tests
             // Sixteen lines, 0.14 s apart, the last taking 0.3 s to stroke in: 2.4 seconds.
             Assert.InRange(frames, 143, 146);
             Assert.Equal(16, Shown().Length);
+            // A journey song's clean first clear says so (BIT RUSH, cleared in the running game above, is none).
+            Assert.Contains("FIRST CLEAN CLEAR", Shown());
             Assert.Equal(16, sounds.Count);
             Assert.Equal(8, sounds.Count(s => s == "coin"));
 

@@ -1,8 +1,10 @@
 using System;
+using System.Collections;
+using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using Renrovia;
 using UnityEngine;
-using UnityEngine.Networking;
 using Xunit;
 
 namespace Renrovia.Tests
@@ -19,53 +21,78 @@ namespace Renrovia.Tests
 
         public void Dispose()
         {
+            CustomSong.Clear();
             Directory.Delete(dir, true);
         }
 
+        /// <summary>What Boot does with `-customsong path` (RenroviaGame.5.cs), which a test can't put on
+        /// the command line: it names the song after the file and starts the game's loading coroutine.</summary>
+        static void StartCustomSong(string path)
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            RenroviaGame game = Game.Current;
+            typeof(RenroviaGame).GetField("customPath", Private).SetValue(game, path);
+            typeof(RenroviaGame).GetField("customTitle", Private).SetValue(game, Path.GetFileNameWithoutExtension(path).ToUpperInvariant());
+            FieldInfo state = typeof(RenroviaGame).GetField("customState", Private);
+            state.SetValue(game, Enum.Parse(state.FieldType, "Loading"));
+            game.StartCoroutine((IEnumerator)typeof(RenroviaGame).GetMethod("LoadCustomSong", Private).Invoke(game, new object[] { path }));
+        }
+
         [Fact]
-        public void ClickTrackWav_IsLoadedAnalysedAndBuilt_AsTheCustomSongFlowJoinsThem()
+        public void ClickTrackWav_GivenAsTheCustomSong_IsAnalysedBuiltAndFlownByTheGame()
         {
             // 36 s at 128 BPM, the first downbeat 0.5 s in (a bar is 1.875 s).
             string path = WriteWav("my click track.wav", Drums(128, 36, 0.5, bar => 1), 2);
+            Game.Boot();
+            StartCustomSong(path);
+            // The analysis runs on a worker while the title goes on; its end reloads the scene into
+            // the song and starts the run.
+            var real = Stopwatch.StartNew();
+            while (!CustomSong.Active && real.Elapsed.TotalSeconds < 120) Game.Wait(0.1f);
 
-            // RenroviaGame.LoadCustomSong: request, decode, down-mix.
-            using var req = UnityWebRequestMultimedia.GetAudioClip(new Uri(path).AbsoluteUri, CustomSong.TypeFor(path));
-            var dl = (DownloadHandlerAudioClip)req.downloadHandler;
-            dl.streamAudio = false;
-            dl.compressed = false;
-            Assert.True(req.SendWebRequest().isDone);
-            Assert.Equal(UnityWebRequest.Result.Success, req.result);
-            AudioClip clip = DownloadHandlerAudioClip.GetContent(req);
-            Assert.Equal(AudioDataLoadState.Loaded, clip.loadState);
-            Assert.Equal(36f, clip.length, 3);
-            var samples = new float[clip.samples * clip.channels];
-            clip.GetData(samples, 0);
-            var mono = new float[clip.samples];
-            for (int i = 0; i < mono.Length; i++) mono[i] = (samples[2 * i] + samples[2 * i + 1]) / 2;
-
-            // The worker task: analyse, rate seeds, build.
-            float progress = 0;
-            SongMap m = SongAnalyzer.Analyze(mono, clip.frequency, "MY CLICK TRACK", p => progress = Math.Max(progress, p));
-            int best = LevelRater.BestSeed(m, 20, null);
-            Assert.NotEqual(0, best);
-            m.plan.seed = best;
-            Level level = LevelGen.Build(m, best, true);
-
-            Assert.Equal(1f, progress);
+            RenroviaGame game = Game.Current;
+            SongMap m = game.Map;
+            Assert.Equal("Playing", Game.State);
+            Assert.Same(CustomSong.Map, m);
+            Assert.Same(CustomSong.Level, game.Level);
+            Assert.Equal("MY CLICK TRACK", CustomSong.Title);
             Assert.InRange(m.bpm, 127.9, 128.1);
-            Assert.Equal(1, m.plan.version);
             Assert.Equal("auto", m.plan.source);
-            Assert.True(LevelGen.Verify(level));
-            Assert.InRange(LevelGen.FinishBar, 8, (int)m.ToBar(m.duration));
+            Assert.True(LevelGen.Verify(game.Level));
             // The clip is padded with the lead-in, so the first click lands on a downbeat of the map.
-            int lead = SongAnalyzer.LeadInSamples(m);
-            Assert.True(lead > 0);
-            float[] padded = SongAnalyzer.PrependSilence(samples, 2, lead);
-            Assert.Equal(samples.Length + 2 * lead, padded.Length);
-            Assert.Equal(m.duration, padded.Length / 2.0 / Rate, 6);
+            AudioClip clip = CustomSong.Clip;
+            Assert.True(SongAnalyzer.LeadInSamples(m) > 0);
+            Assert.Equal(m.duration, clip.length, 4);
+            var padded = new float[clip.samples * clip.channels];
+            clip.GetData(padded, 0);
             double firstClick = Array.FindIndex(padded, v => v != 0) / 2.0 / Rate;
             Assert.InRange(Math.IEEERemainder(firstClick - m.offset, m.Bar), -0.01, 0.01);
             Assert.True(m.Kick16(m.SixteenthAt(firstClick + 0.01)) > 0.45f);
+
+            game.Sim.AutoUntil = int.MaxValue;
+            for (int i = 0; i < 120 && Game.State != "Complete"; i++) Game.Wait(0.5f);
+            Assert.Equal("Complete", Game.State);
+            Assert.Equal(1, Progress.Peek(CustomSong.SaveId).clears);
+        }
+
+        [Theory]
+        [InlineData("short", "SONG TOO SHORT (30 S MINIMUM)")]
+        [InlineData("text", "COULDN'T DECODE THAT FILE")]
+        [InlineData("missing", "COULDN'T READ THAT FILE")]
+        public void FilesTheGameCantUse_FailOnTheCustomSongScreenWithItsMessage(string file, string message)
+        {
+            string path = file == "short" ? WriteWav("short.wav", Drums(120, 20, 0, bar => 1), 1) : Path.Combine(dir, "notes.wav");
+            if (file == "text") File.WriteAllText(path, "these are not the samples you are looking for");
+            Game.Boot();
+            StartCustomSong(path);
+            Game.Wait(0.1f);
+
+            Assert.Equal(new[] { "CUSTOM SONG", message, "BACK" }, Game.Texts());
+            Assert.False(CustomSong.Active);
+            // A press goes back to the title menu.
+            Game.Tap("space");
+            Assert.Contains("PLAY", Game.Texts());
+            Assert.False(Game.Shows(message));
         }
 
         [Fact]
@@ -112,25 +139,6 @@ namespace Renrovia.Tests
 
             var e = Assert.Throws<InvalidOperationException>(() => SongAnalyzer.Analyze(mono, Rate, "BAD", null));
             Assert.Equal(message, e.Message);
-        }
-
-        [Fact]
-        public void FilesThatAreMissingOrNotAudio_EndInTheResultsTheGameChecks()
-        {
-            string text = Path.Combine(dir, "notes.wav");
-            File.WriteAllText(text, "these are not the samples you are looking for");
-
-            using (var missing = UnityWebRequestMultimedia.GetAudioClip(new Uri(Path.Combine(dir, "gone.mp3")).AbsoluteUri, AudioType.MPEG))
-            {
-                missing.SendWebRequest();
-                Assert.Equal(UnityWebRequest.Result.ConnectionError, missing.result);
-            }
-            using (var notAudio = UnityWebRequestMultimedia.GetAudioClip(new Uri(text).AbsoluteUri, AudioType.WAV))
-            {
-                notAudio.SendWebRequest();
-                Assert.Equal(UnityWebRequest.Result.Success, notAudio.result);
-                Assert.Null(DownloadHandlerAudioClip.GetContent(notAudio));
-            }
         }
 
         /// <summary>A drum loop: a 60 Hz kick on beats 1 (louder) and 3, a noise snare on 2 and 4
