@@ -241,9 +241,11 @@ namespace Renrovia
         }
 
         /// <summary>Number of the three coins collected on <paramref name="id"/>.</summary>
-        public static int CoinCount(string id)
+        public static int CoinCount(string id) => CoinsIn(Level(id).coins);
+
+        /// <summary>Number of the three coins set in a coin mask.</summary>
+        public static int CoinsIn(int mask)
         {
-            int mask = Level(id).coins;
             int count = 0;
             for (int i = 0; i < 3; i++)
                 if ((mask & (1 << i)) != 0) count++;

@@ -33,7 +33,6 @@ namespace Renrovia
         /// <summary>Every line has stroked in, so a press may move on.</summary>
         public bool Ready { get { return t >= End; } }
 
-        static readonly Color Gold = Gfx.Hex("ffd23e");   // coin gold
         const int Order = 240;
         const float HalfH = 5.4f;
         const float Step = 0.14f;       // seconds between one line and the next
@@ -76,8 +75,8 @@ namespace Renrovia
             if (d.DovesHome > 1) Add("DOVES HOME " + d.DovesHome + (c.BestDoves > d.DovesHome ? "   BEST " + c.BestDoves : ""), Kind.Body);
             if (!string.IsNullOrEmpty(d.Extra)) Add(d.Extra, Kind.Body);
             // The coins newly banked are the bits the save gained from this clear.
-            int gained = Bits(c.CoinsAfter) - Bits(c.CoinsBefore);
-            if (d.CoinMask != 0) Add("COINS " + Bits(d.CoinMask) + "/3" + (gained > 0 ? "   +" + gained + " BANKED" : ""), Kind.Body);
+            int gained = Progress.CoinsIn(c.CoinsAfter) - Progress.CoinsIn(c.CoinsBefore);
+            if (d.CoinMask != 0) Add("COINS " + Progress.CoinsIn(d.CoinMask) + "/3" + (gained > 0 ? "   +" + gained + " BANKED" : ""), Kind.Body);
             Add((d.Zen ? "FALLS " : "ATTEMPT ") + d.Attempts, Kind.Body);
             if (c.FirstClear) Add("FIRST CLEAR", Kind.Gold);
             if (c.NewBestAccuracy) Add("NEW BEST ACCURACY", Kind.Gold);
@@ -110,7 +109,7 @@ namespace Renrovia
                 float cell = k == Kind.Title ? 0.1f : k == Kind.Head ? 0.07f : k == Kind.Prompt ? 0.04f : 0.05f;
                 if (!Mathf.Approximately(bt.Cell, cell)) { bt.Cell = cell; bt.Refresh(); }
                 bt.Set(rows[i].Text);
-                var top = k == Kind.Gold ? Gold : k == Kind.Head ? Color.Lerp(d.Pal.Primary, Color.white, 0.4f) :
+                var top = k == Kind.Gold ? WorldView.CoinColor : k == Kind.Head ? Color.Lerp(d.Pal.Primary, Color.white, 0.4f) :
                           k == Kind.Prompt ? new Color(1f, 1f, 1f, 0.6f) : Color.white;
                 bt.Colors(top, Gfx.WithA(top, top.a * 0.8f));
             }
@@ -129,13 +128,6 @@ namespace Renrovia
         static float Height(Kind k)
         {
             return k == Kind.Title ? 1.2f : k == Kind.Head ? 0.9f : k == Kind.Prompt ? 1.0f : 0.55f;
-        }
-
-        static int Bits(int mask)
-        {
-            int n = 0;
-            for (int i = 0; i < 3; i++) if ((mask & (1 << i)) != 0) n++;
-            return n;
         }
 
         /// <summary>Ends the stroke-in: every line shows at once.</summary>

@@ -287,11 +287,10 @@ namespace Renrovia
                 if (r >= shown) continue;
                 var e = songs[first + r];
                 var rec = Progress.Peek(e.id);
-                int coins = (rec.coins & 1) + (rec.coins >> 1 & 1) + (rec.coins >> 2 & 1);
                 names[r].Set((e.title ?? e.id).ToUpperInvariant());
                 infos[r].Set(status[first + r].Locked ? "LOCKED"
                     : (rec.clears > 0 ? "CLEAR" : rec.attempts > 0 ? Mathf.FloorToInt(rec.best * 100f) + "%" : "NEW")
-                      + "   COINS " + coins + "/3");
+                      + "   COINS " + Progress.CoinsIn(rec.coins) + "/3");
             }
 
             var st = status[sel];
