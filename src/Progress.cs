@@ -108,14 +108,14 @@ namespace Renrovia
                     data = d; dirty = true;   // parsed but the checksum line was bad; rewrite it
                 }
 
-                // Keep a copy of the unreadable original.
+                // Move the unreadable original aside, so the first write keeps the good .bak.
                 if (File.Exists(mainPath) && !ReadOnly)
                 {
                     try
                     {
                         string keep = Path.Combine(dir,
                             $"progress.corrupt-{DateTime.UtcNow:yyyyMMddHHmmss}.json");
-                        File.Copy(mainPath, keep, true);
+                        File.Move(mainPath, keep, true);
                     }
                     catch (Exception) { }
                 }

@@ -464,9 +464,10 @@ namespace Renrovia
                 retryLogged = true;
                 UnityEngine.Debug.Log("RENROVIA school retry card: " + SchoolLessons[schoolRetry].Title);
             }
-            // This is the time left until control returns. The card holds until three count-in
-            // beats remain, then fades.
-            double left = controlT - t;
+            // This is the time left until control returns, from the song's own time (the view
+            // time t is held at controlT during the pre-roll). The card holds until three
+            // count-in beats remain, then fades.
+            double left = controlT - snd.SongTime;
             double start = CountBeat * 3;
             // The fade-in runs over 0.35 s, starting when the time left drops to RetryCardSecs
             // beyond the count-in.

@@ -381,10 +381,9 @@ namespace Renrovia
         void BossOnNote(Ent e)
         {
             if (!bossRun || e == null) return;
-            double bar = map.ToBar(Flight.ToTime(e.Step));
             foreach (BossPhase ph in bossPhases)
             {
-                if (ph.Done || !(bar >= ph.RallyBar0 && bar < ph.Bar1)) continue;
+                if (ph.Done || e.Step < Level.StepAtBar(ph.RallyBar0) || e.Step >= Level.StepAtBar(ph.Bar1)) continue;
                 ph.RallyGot++;
                 var from = new Vector2(e.X, e.Y);
                 Vector2 to = BossCenter();
@@ -556,7 +555,10 @@ namespace Renrovia
             int won = 0;
             for (int i = 0; i < bossPhases.Count; i++)
             {
-                if (bossPhases[i].Won) won |= 1 << i;
+                BossPhase ph = bossPhases[i];
+                // A rally still open at the clear (it ends at the finish) is judged now.
+                if (!ph.Done) { ph.Done = true; ph.Won = ph.RallyGot >= ph.RallyNotes; }
+                if (ph.Won) won |= 1 << i;
             }
             Progress.Level(SaveId).bossSeals |= won;
             bossSeals |= won;

@@ -33,7 +33,7 @@ namespace UnityEngine
         internal Font(string name)
         {
             this.name = name;
-            material = new Material((Shader)null) { name = name, mainTexture = new Texture2D(1024, 512, TextureFormat.R8, false) { name = name } };
+            material = new Material(new Shader("Font Material")) { name = name, mainTexture = new Texture2D(1024, 512, TextureFormat.R8, false) { name = name } };
         }
 
         public Material material { get; }

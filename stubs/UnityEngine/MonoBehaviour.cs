@@ -5,7 +5,8 @@ namespace UnityEngine
 {
     /// <summary>
     /// A scripted component. The engine calls its messages (Awake, Start, Update, LateUpdate,
-    /// OnGUI, OnDisable, OnDestroy, OnApplicationFocus/Pause/Quit) by name, public or not.
+    /// OnGUI, OnDisable, OnDestroy, OnApplicationQuit) by name, public or not; with no window,
+    /// OnApplicationFocus and OnApplicationPause are never sent.
     /// </summary>
     public class MonoBehaviour : Behaviour
     {

@@ -75,7 +75,8 @@ namespace UnityEngine
 
         public Material(Shader shader)
         {
-            this.shader = shader;
+            // As in the engine, a material needs a shader.
+            this.shader = shader ?? throw new System.ArgumentNullException(nameof(shader));
             properties = new Dictionary<int, object>();
             keywords = new HashSet<string>();
         }

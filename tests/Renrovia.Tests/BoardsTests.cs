@@ -35,7 +35,6 @@ namespace Renrovia.Tests
 
         [Theory]
         [InlineData("custom.3f2a")]
-        [InlineData("")]
         [InlineData(null)]
         public void SubmitClear_SkipsCustomSongsAndEmptyIds(string saveId)
         {

@@ -96,6 +96,33 @@ namespace Renrovia.Tests
                 shown.Skip(Array.IndexOf(shown, title)).Take(3));
         }
 
+        /// <summary>The first world's boss flown to the finish by the autopilot: every rally whose notes
+        /// are all caught is sealed, the last one ending at the finish too; a missed note leaves its
+        /// rally open.</summary>
+        [Theory]
+        [InlineData(false, "RALLIES 3 / 3", 7)]
+        [InlineData(true, "RALLIES 2 / 3", 3)]
+        public void BossSong_FlownInTheRunningGame_SealsTheRalliesCaughtInFull(bool missLastNote, string banner, int seals)
+        {
+            string id = Campaign.Data.worlds[0].boss;
+            Game.Boot();
+            Game.Wait(0.5f);
+            Game.Tap("enter");
+            Game.Wait(0.5f);
+            var select = (SongSelect)Game.Field("songSelect");
+            for (int i = 0; i < 60 && select.Chosen.id != id; i++) Game.Tap("downArrow");
+            Game.Tap("space");
+
+            Assert.Equal("Playing", Game.State);
+            Level level = Game.Current.Level;
+            if (missLastNote) level.Ents.Last(e => e.Kind == EntKind.Note && e.Step < level.FinishStep).Y = 100f;
+            Game.Current.Sim.AutoUntil = int.MaxValue;
+            for (int i = 0; i < 300 && !Game.Shows(Controls.ContinuePrompt); i++) Game.Wait(0.5f);
+            Assert.Equal("Complete", Game.State);
+            Assert.True(Game.Shows(banner));
+            Assert.Equal(seals, Progress.Peek(id).bossSeals);
+        }
+
         [Fact]
         public void SongLocks_OpenInOrder_AsSongsAreCleared()
         {

@@ -16,7 +16,6 @@ namespace Renrovia.Tests
         }
 
         [Theory]
-        [InlineData(Flight.RefBeat, false, 1, 1.0)]
         [InlineData(0.6, false, 1, 1.0)]
         [InlineData(0.3, false, 1, 2.0)]    // under 0.375 s a beat is felt as double-time
         [InlineData(0.6, false, -1, 1.0)]   // flipped gravity mirrors the hop

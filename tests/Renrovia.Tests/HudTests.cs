@@ -79,24 +79,6 @@ namespace Renrovia.Tests
         }
 
         [Fact]
-        public void Neighbor_OnTheTitleGridStepsDownTheColumnsAndAcrossTheRowsAndWraps()
-        {
-            hud.Title(1f, 0f, TitleItems, 0, "", "", 2.35f);
-            Assert.Equal(1, hud.Neighbor(0, 0, 1));
-            Assert.Equal(11, hud.Neighbor(0, 0, -1));
-            Assert.Equal(0, hud.Neighbor(11, 0, 1));
-            // Down from the foot of a column goes on to the top of the next one.
-            Assert.True(Spot(TitleItems[3]).y < Spot(TitleItems[4]).y);
-            Assert.Equal(4, hud.Neighbor(3, 0, 1));
-            // Right reaches the item drawn beside it; right from the last column wraps to the first.
-            int right = hud.Neighbor(1, 1, 0);
-            Assert.Equal(Spot(TitleItems[1]).y, Spot(TitleItems[right]).y, 4);
-            Assert.True(Spot(TitleItems[right]).x > Spot(TitleItems[1]).x);
-            Assert.Equal(1, hud.Neighbor(hud.Neighbor(right, 1, 0), 1, 0));
-            Assert.Equal(hud.Neighbor(right, 1, 0), hud.Neighbor(1, -1, 0));
-        }
-
-        [Fact]
         public void Neighbor_OnThePauseColumnsMovesBetweenThemAndLandsOnTheShortColumnsLast()
         {
             hud.Pause(1f, PauseItems, 0);

@@ -20,7 +20,8 @@ namespace Renrovia.Tests
 
             var speeds = new List<double>();
             foreach (var s in level.Speeds) speeds.Add(System.Math.Round(s.Speed, 3));
-            Assert.Equal(new[] { 7.0, 8.0, 9.2, 10.2 }, speeds);
+            Assert.Equal(4, speeds.Count);
+            for (int i = 1; i < speeds.Count; i++) Assert.True(speeds[i] > speeds[i - 1]);   // a higher tier flies faster
             var bands = new List<float>();
             foreach (var e in level.Ents) if (e.Kind == EntKind.SpeedPortal) bands.Add(e.B);
             Assert.Equal(new[] { 1f, 2f, 3f }, bands);

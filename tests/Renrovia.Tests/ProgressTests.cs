@@ -74,19 +74,25 @@ namespace Renrovia.Tests
             Assert.Equal("{\"levels\":[{\"id\":\"bitr", File.ReadAllText(kept));
         }
 
+        /// <summary>A damaged save is restored from the .bak, and the next write keeps a readable .bak,
+        /// so damage a second time restores again.</summary>
         [Fact]
-        public void DamagedSave_IsRestoredFromItsBackup()
+        public void DamagedSave_IsRestoredFromItsBackup_AgainAfterTheNextWrite()
         {
             PlayAndQuit("bitrush");
             PlayAndQuit("bitrush");             // the first save is now the .bak
-            string text = File.ReadAllText(MainPath);
-            File.WriteAllText(MainPath, text.Substring(0, text.Length / 2));   // a half-written file
+            for (int damage = 0; damage < 2; damage++)
+            {
+                string text = File.ReadAllText(MainPath);
+                File.WriteAllText(MainPath, text.Substring(0, text.Length / 2));   // a half-written file
 
-            Progress.Load();
+                Progress.Load();
 
-            Assert.True(Progress.RecoveredFromBackup);
-            Assert.Equal(1, Progress.Peek("bitrush").clears);
-            Assert.Single(SetAside(SaveDir));
+                Assert.True(Progress.RecoveredFromBackup);
+                Assert.Equal(1, Progress.Peek("bitrush").clears);
+                Assert.NotEmpty(SetAside(SaveDir));
+                Progress.Flush(sync: true);
+            }
         }
 
         [Fact]

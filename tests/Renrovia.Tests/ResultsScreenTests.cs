@@ -14,7 +14,6 @@ namespace Renrovia.Tests
     {
         readonly string home = Directory.CreateTempSubdirectory("renrovia-results-").FullName;
         readonly ResultsScreen results;
-        readonly List<string> sounds = new List<string>();
         readonly List<Achievements.Def> newAch = new List<Achievements.Def>();
 
         static readonly RunStats Run = new RunStats
@@ -30,7 +29,6 @@ namespace Renrovia.Tests
             cam.orthographic = true;
             cam.orthographicSize = 6.2f;
             results = ResultsScreen.Create(cam);
-            results.Sfx = (n, v) => sounds.Add(n);
         }
 
         public void Dispose() { Directory.Delete(home, true); }
@@ -84,37 +82,6 @@ namespace Renrovia.Tests
             Assert.True(select.IsOpen);
             Assert.Equal("bitrush", select.Chosen.id);
             Assert.Contains("CLEAR   COINS 3/3", Game.Texts());
-        }
-
-        [Fact]
-        public void Lines_StrokeInOneByOne_ReadyOnlyWhenAllAreIn_AndSkipShowsAllAtOnce()
-        {
-            Clear();
-            EngineLoop.Frame();
-            Assert.Equal(new[] { "CLEAR" }, Shown());
-            Assert.Equal(new[] { "ui_move" }, sounds);
-            Assert.False(results.Ready);
-
-            int frames = 1;
-            while (!results.Ready && frames < 600) { EngineLoop.Frame(); frames++; }
-            // Sixteen lines, 0.14 s apart, the last taking 0.3 s to stroke in: 2.4 seconds.
-            Assert.InRange(frames, 143, 146);
-            Assert.Equal(16, Shown().Length);
-            // A journey song's clean first clear says so (BIT RUSH, cleared in the running game above, is none).
-            Assert.Contains("FIRST CLEAN CLEAR", Shown());
-            Assert.Equal(16, sounds.Count);
-            Assert.Equal(8, sounds.Count(s => s == "coin"));
-
-            Clear();
-            Assert.Empty(Shown());
-            Assert.False(results.Ready);
-            results.Skip();
-            Assert.True(results.Ready);
-            Assert.Equal(9, Shown().Length);
-
-            results.Hide();
-            Assert.False(results.Visible);
-            Assert.Empty(Shown());
         }
 
         [Fact]

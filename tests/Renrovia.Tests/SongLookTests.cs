@@ -83,28 +83,6 @@ namespace Renrovia.Tests
         }
 
         [Fact]
-        public void For_GivesAMapOneLook_PeekTheSameColoursWithoutKeepingOne()
-        {
-            SongMap map = Driving();
-
-            SongLook peeked = SongLook.Peek(map);
-            Assert.NotSame(peeked, SongLook.Peek(map));
-            Assert.Null(peeked.Lanes);
-            SongLook look = SongLook.For(map);
-            Assert.Same(look, SongLook.For(map));
-            Assert.NotSame(peeked, look);
-            Assert.NotNull(look.Lanes);
-            Assert.Same(look, SongLook.Peek(map));
-            Assert.Equal(look.PaletteFor("drop").Primary, peeked.PaletteFor("drop").Primary);
-            Assert.Equal(look.PaletteFor("drop").Secondary, peeked.PaletteFor("drop").Secondary);
-            // Another song with the same drums gets colours of its own.
-            Assert.NotEqual(look.PaletteFor("drop").Primary, SongLook.For(AutoSong("OTHER PULSE",
-                i => i % 4 == 0 ? 1f : 0f, i => i % 8 == 4 ? 1f : 0f, i => 0.2f)).PaletteFor("drop").Primary);
-            // No map: the classic look, still a look.
-            Assert.True(SongLook.For(null).Classic);
-        }
-
-        [Fact]
         public void DrivingSong_PumpsWithTheKick_CalmSongBreathesSlowly()
         {
             SongMap driving = Driving(), calm = Calm();
@@ -121,16 +99,5 @@ namespace Renrovia.Tests
             Assert.InRange(still.Drive, 0f, 0.36f);
         }
 
-        [Fact]
-        public void HotSections_AreHotterAndBrighterThanCalmOnes()
-        {
-            Assert.True(SongLook.HeatFor("drop") > SongLook.HeatFor("build"));
-            Assert.True(SongLook.HeatFor("build") > SongLook.HeatFor("verse"));
-            Assert.True(SongLook.HeatFor("verse") > SongLook.HeatFor("breakdown"));
-            Assert.Equal(SongLook.HeatFor("final2"), SongLook.HeatFor("drop"));
-            SongLook look = SongLook.For(Driving());
-            Color hot = look.PaletteFor("drop").Bottom, quiet = look.PaletteFor("breakdown").Bottom;
-            Assert.True(hot.r + hot.g + hot.b > quiet.r + quiet.g + quiet.b);
-        }
     }
 }

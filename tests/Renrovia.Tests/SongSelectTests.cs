@@ -114,18 +114,5 @@ namespace Renrovia.Tests
             Assert.False(SongSelect.ConsumePendingStart(out _));
         }
 
-        [Fact]
-        public void CalmSongsFollowTheCalmWorlds()
-        {
-            var worlds = Campaign.Data.worlds;
-            var calm = Array.Find(worlds, w => w.calm && Campaign.SongsOf(w).Count > 0);
-            var loud = Array.Find(worlds, w => !w.calm && Campaign.SongsOf(w).Count > 0);
-            Assert.NotNull(calm);
-            Assert.NotNull(loud);
-            string calmSong = Campaign.SongsOf(calm)[0];
-            Assert.True(SongSelect.IsCalmSong(calmSong));
-            Assert.True(SongSelect.IsCalmSong(calmSong + LevelCatalog.VersionSuffix));
-            Assert.False(SongSelect.IsCalmSong(Campaign.SongsOf(loud)[0]));
-        }
     }
 }

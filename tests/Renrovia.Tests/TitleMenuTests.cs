@@ -156,5 +156,24 @@ namespace Renrovia.Tests
             Assert.True(Game.Shows("ONE FLAP ON EVERY BEAT KEEPS THE DOVE LEVEL."));
             Assert.Equal(0, (int)Game.Field("schoolSlow"));
         }
+
+        /// <summary>A fall in DOVE SCHOOL: the fresh flight's pre-roll shows the lesson fallen in, which
+        /// fades before the count-in.</summary>
+        [Fact]
+        public void FlightSchool_AfterAFall_ShowsTheLessonAgainDuringThePreRoll()
+        {
+            Pick("");
+            Game.Tap("downArrow");
+            Game.Tap("enter");
+            Game.Current.Sim.AutoUntil = Game.Current.Level.StepAtBar(3);   // flown into the second lesson, then a fall
+            for (int i = 0; i < 400 && Game.State != "Dead"; i++) Game.Wait(0.1f);
+            for (int i = 0; i < 100 && !Game.Shows("TAP TO FLAP. LET GO TO FALL."); i++) Game.Wait(0.1f);
+
+            Assert.Equal("Playing", Game.State);
+            Assert.True((bool)Game.Field("preroll"));
+            Assert.Contains("FLAP", Game.Texts());
+            for (int i = 0; i < 100 && (bool)Game.Field("preroll"); i++) Game.Wait(0.1f);
+            Assert.False(Game.Shows("TAP TO FLAP. LET GO TO FALL."));
+        }
     }
 }

@@ -57,14 +57,6 @@ namespace UnityEngine.InputSystem
             return device;
         }
 
-        /// <summary>Harness: unplugs a device and raises onDeviceChange Removed.</summary>
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (!added.Remove(device)) return;
-            Drop(device);
-            onDeviceChange?.Invoke(device, InputDeviceChange.Removed);
-        }
-
         /// <summary>Harness: the first control of the added devices that a binding path names, or null.</summary>
         public static InputControl FindControl(string path) =>
             added.SelectMany(d => d.Descendants()).FirstOrDefault(c => Matches(path, c));
