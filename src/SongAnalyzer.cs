@@ -40,6 +40,15 @@ namespace Renrovia
             int[] from = { Bin(30, binHz, size), Bin(300, binHz, size), Bin(6000, binHz, size) };
             int[] to = { Bin(150, binHz, size), Bin(5000, binHz, size), Bin(16000, binHz, size) };
             var all = new double[n];
+            // Per frame, over 30 Hz-5 kHz: the power each bin keeps from the frame a window
+            // earlier (the smaller of the two) and the larger of the two; a held tone keeps it
+            // all, a hit or noise little. And the bin from 100 Hz to 2 kHz that keeps the most.
+            var hold = new double[n];
+            var held = new double[n];
+            var tone = new double[n];
+            var note = new int[n];
+            var prev = new double[4, size];
+            int tone0 = Bin(100, binHz, size), tone1 = Bin(2000, binHz, size);
             var re = new double[size];
             var im = new double[size];
             double total = 0, bands = 0;
@@ -56,6 +65,14 @@ namespace Renrovia
                 {
                     for (int k = from[g]; k < to[g]; k++) band[g][f] += re[k] * re[k] + im[k] * im[k];
                     bands += band[g][f];
+                }
+                for (int k = from[0]; k < to[1]; k++)
+                {
+                    double p = re[k] * re[k] + im[k] * im[k], q = prev[f & 3, k], kept = Math.Min(p, q);
+                    hold[f] += kept;
+                    held[f] += Math.Max(p, q);
+                    if (k >= tone0 && k < tone1 && kept > tone[f]) { tone[f] = kept; note[f] = k; }
+                    prev[f & 3, k] = p;
                 }
                 for (int i = f * hop; i < f * hop + hop; i++) all[f] += mono[i] * mono[i];
                 total += all[f];
@@ -152,8 +169,14 @@ namespace Renrovia
             if (bars < 8) throw new InvalidOperationException("song too short");
 
             // Per sixteenth: loudness and low-band level over the sixteenth, and the biggest jump
-            // of each band around it (drum hits land within half a sixteenth of the grid).
+            // of each band around it (drum hits land within half a sixteenth of the grid). Sustain:
+            // the share of the power kept from a window earlier (against a floor 30 dB under the
+            // song's mean, so quiet noise counts for little); pitch: the log frequency of the
+            // strongest kept bin, 80 Hz-2 kHz on 0-1, where that bin holds 5% of the power or more.
             int n16 = bars * 16;
+            double still = Mean(held, 0, n) * 1e-3;
+            var sustain = new float[n16];
+            var pitch = new float[n16];
             var energy = new double[n16];
             var bass = new double[n16];
             var kick = new double[n16];
@@ -164,8 +187,15 @@ namespace Renrovia
                 double t = first + i * sixteenth;
                 int f0 = Frame(t, fps, n), f1 = Frame(t + sixteenth, fps, n);
                 int g0 = Frame(t - sixteenth / 2, fps, n), g1 = Frame(t + sixteenth / 2, fps, n);
-                double sa = 0, sl = 0;
-                for (int f = f0; f < f1; f++) { sa += all[f]; sl += band[0][f]; }
+                double sa = 0, sl = 0, sh = 0, sp = 0, st = 0;
+                int top = f0;
+                for (int f = f0; f < f1; f++)
+                {
+                    sa += all[f]; sl += band[0][f]; sh += hold[f]; sp += held[f] + still; st += tone[f];
+                    if (tone[f] > tone[top]) top = f;
+                }
+                sustain[i] = (float)(sh / sp);
+                pitch[i] = st > 0.05 * sp ? (float)(Math.Log(note[top] * binHz / 80) / Math.Log(25)) : 0;
                 energy[i] = Math.Sqrt(sa / (Math.Max(1, f1 - f0) * hop));
                 bass[i] = Math.Sqrt(sl / Math.Max(1, f1 - f0));
                 kick[i] = Peak(flux[0], g0, g1);
@@ -186,6 +216,8 @@ namespace Renrovia
                 kick = Normalise(kick, 1),
                 snare = Normalise(snare, 1),
                 hat = Normalise(hat, 1),
+                sustain = sustain,
+                pitch = pitch,
             };
             Sections(map, energy, bars);
             leads.Add(map, lead);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -127,6 +128,36 @@ namespace Renrovia.Tests
             Assert.All(m.sections, s => Assert.Equal(-1, s.tier));
         }
 
+        [Fact]
+        public void Bands_HoldTheToneNotTheDrumHits_AndItsPitchRises()
+        {
+            SongMap m = SongAnalyzer.Analyze(ToneThenDrums(), Rate, "TONE", null);
+
+            // The tone fills bars 0-3, the drums the rest.
+            for (int i = 16; i < m.sustain.Length - 16; i++)
+            {
+                Assert.Equal(i < 64, m.sustain[i] > 0.6f);
+                Assert.Equal(i < 64, m.pitch[i] > 0.01f);
+            }
+            Assert.True(m.pitch[16] < m.pitch[32] && m.pitch[32] < m.pitch[48]);
+        }
+
+        [Fact]
+        public void AHeldToneInTheIntro_BuildsGlideZones_AndDrumsAloneNone()
+        {
+            LevelGen.Tier = 1; LevelGen.Featherweight = false; LevelGen.Mirror = false;
+            Level level = LevelGen.Build(SongAnalyzer.Analyze(ToneThenDrums(), Rate, "TONE", null), 20261113);
+            Level drums = LevelGen.Build(SongAnalyzer.Analyze(Drums(120, 40, 0, bar => 1), Rate, "DRUMS", null), 20261113);
+
+            var glide = new List<double>();
+            for (int s = 0; s < level.Zone.Length; s++)
+                if ((level.Zone[s] & Flight.ZoneGlide) != 0) glide.Add(Flight.ToTime(s));
+            // Glide zones in the tone, from bar 1 (LevelGen glides from there) to 8 s.
+            Assert.NotEmpty(glide);
+            Assert.All(glide, t => Assert.InRange(t, 2, 8));
+            Assert.DoesNotContain(drums.Zone, z => (z & Flight.ZoneGlide) != 0);
+        }
+
         [Theory]
         [InlineData("silence", "song too quiet")]
         [InlineData("noise", "no beat found")]
@@ -162,6 +193,19 @@ namespace Renrovia.Tests
                     prev = noise;
                     x[at + i] += (float)(g * v);
                 }
+            }
+            return x;
+        }
+
+        /// <summary>A tone held for 8 s (4 bars at 120 BPM), rising an octave from 220 Hz; then the drum loop.</summary>
+        static float[] ToneThenDrums()
+        {
+            float[] x = Drums(120, 40, 8, bar => 1);
+            double phase = 0;
+            for (int i = 0; i < 8 * Rate; i++)
+            {
+                phase += 2 * Math.PI * 220 * Math.Pow(2, i / (8.0 * Rate)) / Rate;
+                x[i] += (float)(0.3 * Math.Sin(phase));
             }
             return x;
         }
