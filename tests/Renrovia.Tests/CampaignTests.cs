@@ -61,6 +61,25 @@ namespace Renrovia.Tests
             Assert.Equal("school", LevelCatalog.LoadMap(catalog.Find("flight_school")).plan.source);
         }
 
+        /// <summary>Boots the game, finds the song in the song select opened from PLAY, and plays it.</summary>
+        static void PlayFromTheSongSelect(string id)
+        {
+            Game.Boot();
+            Game.Wait(0.5f);
+            Game.Tap("enter");
+            Game.Wait(0.5f);
+            var select = (SongSelect)Game.Field("songSelect");
+            for (int i = 0; i < 60 && select.Chosen.id != id; i++) Game.Tap("downArrow");
+            Game.Tap("space");
+        }
+
+        /// <summary>The autopilot flies the rest of the song, up to the results' continue prompt.</summary>
+        static void AutopilotToTheResults()
+        {
+            Game.Current.Sim.AutoUntil = int.MaxValue;
+            for (int i = 0; i < 300 && !Game.Shows(Controls.ContinuePrompt); i++) Game.Wait(0.5f);
+        }
+
         /// <summary>The first world's interlude, which the story always flies as zen, picked in the song
         /// select and flown to its end by the autopilot: the clear is the song's own, so the campaign
         /// counts it and the song list brings its B-side.</summary>
@@ -69,21 +88,13 @@ namespace Renrovia.Tests
         {
             string id = Campaign.Data.worlds[0].interlude;
             string title = LevelCatalog.Load().Find(id).title;
-            Game.Boot();
-            Game.Wait(0.5f);
-            Game.Tap("enter");
-            Game.Wait(0.5f);
-            Game.Tap("e");
-            var select = (SongSelect)Game.Field("songSelect");
-            for (int i = 0; i < 10 && select.Chosen.id != id; i++) Game.Tap("downArrow");
-            Game.Tap("space");
+            PlayFromTheSongSelect(id);
 
             // The scene reloads into the song and the run starts as zen.
             Assert.Equal(id, ((LevelEntry)Game.Field("levelEntry")).id);
             Assert.Equal("Playing", Game.State);
             Assert.True(RenroviaGame.ZenMode);
-            Game.Current.Sim.AutoUntil = int.MaxValue;
-            for (int i = 0; i < 200 && !Game.Shows(Controls.ContinuePrompt); i++) Game.Wait(0.5f);
+            AutopilotToTheResults();
             Assert.Equal("Complete", Game.State);
             Assert.Equal(1, Progress.Peek(id).clears);
             Assert.DoesNotContain(Progress.Data.levels, r => r.id == id + ".zen");
@@ -105,19 +116,12 @@ namespace Renrovia.Tests
         public void BossSong_FlownInTheRunningGame_SealsTheRalliesCaughtInFull(bool missLastNote, string banner, int seals)
         {
             string id = Campaign.Data.worlds[0].boss;
-            Game.Boot();
-            Game.Wait(0.5f);
-            Game.Tap("enter");
-            Game.Wait(0.5f);
-            var select = (SongSelect)Game.Field("songSelect");
-            for (int i = 0; i < 60 && select.Chosen.id != id; i++) Game.Tap("downArrow");
-            Game.Tap("space");
+            PlayFromTheSongSelect(id);
 
             Assert.Equal("Playing", Game.State);
             Level level = Game.Current.Level;
             if (missLastNote) level.Ents.Last(e => e.Kind == EntKind.Note && e.Step < level.FinishStep).Y = 100f;
-            Game.Current.Sim.AutoUntil = int.MaxValue;
-            for (int i = 0; i < 300 && !Game.Shows(Controls.ContinuePrompt); i++) Game.Wait(0.5f);
+            AutopilotToTheResults();
             Assert.Equal("Complete", Game.State);
             Assert.True(Game.Shows(banner));
             Assert.Equal(seals, Progress.Peek(id).bossSeals);
