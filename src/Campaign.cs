@@ -252,8 +252,12 @@ namespace Renrovia
             for (int wi = 0; wi < Data.worlds.Length; wi++)
             {
                 var w = Data.worlds[wi];
-                // A secret world left shut adds nothing to the list.
-                if (w.secret && !WorldOpen(wi)) continue;         // the letter hunt stays a surprise
+                // A secret world left shut adds nothing to the list, nor to the remaining songs.
+                if (w.secret && !WorldOpen(wi))         // the letter hunt stays a surprise
+                {
+                    foreach (var s in SongsOf(w)) done.Add(s);
+                    continue;
+                }
                 foreach (var s in SongsOf(w))
                     if (by.TryGetValue(s, out var e3) && done.Add(s)) list.Add(e3);
             }

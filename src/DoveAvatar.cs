@@ -379,7 +379,7 @@ namespace Renrovia
                 }
                 Vector3 p = trailPts[i];
                 Vector3 t = (i + 1 < n ? trailPts[i + 1] : trailPts[i - 1]);
-                Vector3 dir = (i + 1 < n ? p - t : t - p);
+                Vector3 dir = p - t;
                 // The last point has no successor, so its direction comes from the previous point
                 // and is negated to match the others.
                 if (i + 1 >= n) dir = -dir;

@@ -62,8 +62,8 @@ namespace Renrovia
     public static double RingLaunch(in Bird bird, double beat, double ringY)
     {
       double u = FlapVelocity(beat, in bird) * RingMultiplier, g = Gravity * Gm(in bird), d = (ringY - bird.Y) * bird.Grav;
-      double disc = u * u + 2.0 * g * d;
-      // This is the speed left at ringY, from v² = u² + 2gd. If the dove cannot reach that height,
+      double disc = u * u - 2.0 * g * d;
+      // This is the speed left at ringY, from v² = u² - 2gd. If the dove cannot reach that height,
       // it returns 0.
       return disc > 0 ? Math.Sqrt(disc) : 0;
     }

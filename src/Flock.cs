@@ -79,9 +79,11 @@ namespace Renrovia
       if (Count <= 0) return;
       Count--;
       Member chosen = null;
+      int visible = 0;
       foreach (Member m in members)
-        if (!m.Leaving && m.Born > -50f && (chosen == null || m.Born > chosen.Born)) chosen = m;
-      if (chosen != null) StartLeave(chosen, new Vector2(-3f, 4.5f));
+        if (!m.Leaving && m.Born > -50f) { visible++; if (chosen == null || m.Born > chosen.Born) chosen = m; }
+      // Hidden doves go first: a visible one leaves only once the count is below those shown.
+      if (chosen != null && Count < visible) StartLeave(chosen, new Vector2(-3f, 4.5f));
     }
 
     public void Scatter()

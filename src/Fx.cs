@@ -34,6 +34,7 @@ namespace Renrovia
         {
             public Mesh Mesh;
             public MeshRenderer Renderer;
+            public Material Mat;
             public Vtx[] V;
             public int Live;
         }
@@ -107,7 +108,14 @@ namespace Renrovia
             mr.reflectionProbeUsage = ReflectionProbeUsage.Off;
             // Layers start disabled; Flush turns a layer on only when it has particles this frame.
             mr.enabled = false;
-            return new Layer { Mesh = m, Renderer = mr, V = new Vtx[Max * 4] };
+            return new Layer { Mesh = m, Renderer = mr, Mat = mat, V = new Vtx[Max * 4] };
+        }
+
+        // The layers' meshes and material copies belong to this pool alone, so they go with it.
+        private void OnDestroy()
+        {
+            foreach (Layer l in new[] { add, alpha })
+                if (l != null) { Destroy(l.Mesh); Destroy(l.Mat); }
         }
 
         // Kills everything.

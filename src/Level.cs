@@ -56,8 +56,9 @@ namespace Renrovia
             // with FromMap false and a seed of 0.
             if (d == null || d.version <= 0)
                 return BitRush();
-            // Clamp plan bars to the song's length so nothing lands past the end of the chart.
-            int barCount = Math.Max(1, (int)Math.Floor(map.ToBar(map.duration - 0.1)) - 1);
+            // Clamp plan bars to the song's length so nothing lands past the end of the chart: the
+            // bars counted are those that end at least 0.1 s before the audio does.
+            int barCount = Math.Max(1, (int)Math.Floor(map.ToBar(map.duration - 0.1)));
             // A missing or non-positive finish bar falls back to 76, then is clamped to
             // 1..barCount; for a 60-bar song a finish of 76 becomes 60.
             int finish = d.finishBar > 0 ? d.finishBar : DefaultFinishBar;

@@ -1362,6 +1362,9 @@ namespace Renrovia
                 });
             }
 
+            // The drop bars go in first: Direct's accents read them.
+            foreach (int drop in plan.DropBars)
+                level.DropBars.Add(drop);
             PiecePlan pieces = Direct(map, styles, decisions.Count, plan.DropBars, level);
             foreach (var line in songLines)
             {
@@ -1389,7 +1392,6 @@ namespace Renrovia
             AddGlideShelves(level, map, gates);
             level.Ents.AddRange(gates);
             level.GateCount = gates.Count;
-            PlaceBolts(level, map, styles, decisions, portalSteps);
 
             // Coins, each guarded by one saw where it fits.
             var saws = new List<Ent>();
@@ -1548,10 +1550,10 @@ namespace Renrovia
                     level.Ents.Add(new Ent { Kind = EntKind.Checkpoint, Step = at, X = (float)level.XAtStep(at), Y = level.PathY[at], A = 0.3f });
                 }
             }
+            // Bolts come after the checkpoints, which they keep clear of.
+            PlaceBolts(level, map, styles, decisions, portalSteps);
 
             level.Ents.Add(new Ent { Kind = EntKind.Finish, Step = level.FinishStep, X = (float)level.XAtStep(level.FinishStep) });
-            foreach (int drop in plan.DropBars)
-                level.DropBars.Add(drop);
             // Calm songs and worlds flagged calm lose every saw, including those guarding coins.
             // Saws are still placed first, so they keep using random numbers in the same order.
             if (MusicShape.IsCalm(map) || map.levelId != null && CalmWorld != null && CalmWorld(map.levelId))
@@ -1909,12 +1911,13 @@ namespace Renrovia
                         kept.Add((plan[i, 0], plan[i, 1]));
                         kept.Add((plan[i + 1, 0], plan[i + 1, 1]));
                     }
-                    // Skips the closing entry that was handled with its opener. An opener with no
-                    // entry after it is dropped.
+                    // Skips the closing entry that was handled with its opener.
                     i++;
                 }
-                else if (!opens)
+                else
                 {
+                    // A closing entry, or an opener with no entry after it (it holds to the end,
+                    // as the small form's one mini portal does), is kept.
                     kept.Add((plan[i, 0], plan[i, 1]));
                 }
             }

@@ -93,10 +93,10 @@ namespace Renrovia
                 string mainErr = File.Exists(mainPath) ? err : null;
                 if (mainErr != null) LastError = "progress.json: " + mainErr;
                 string e2;
-                if (TryRead(mainPath + ".bak", true, out d, out e2) ||
-                    TryRead(mainPath + ".tmp", true, out d, out e2))
+                if (TryRead(mainPath + ".tmp", true, out d, out e2) ||
+                    TryRead(mainPath + ".bak", true, out d, out e2))
                 {
-                    // The .tmp is tried after the .bak because it may hold a newer write that
+                    // The .tmp is tried before the .bak because it may hold a newer write that
                     // never got renamed into place. A valid hash shows it was written in full.
                     // RecoveredFromBackup is set only when a main file existed and was damaged.
                     data = d; RecoveredFromBackup = File.Exists(mainPath); dirty = true;
@@ -543,10 +543,11 @@ namespace Renrovia
                     {
                         // A .bak can be locked (AV, editor preview); never let the backup
                         // step cost us the save itself.
-                        File.Copy(path, backup, true);
-                        // If Replace fails, the old save is copied to .bak before it is deleted,
-                        // so a crash between the Delete and the Move still leaves the .bak and
-                        // .tmp for Load to recover from.
+                        try { File.Copy(path, backup, true); } catch (Exception) { }
+                        // If Replace fails, the old save is copied to .bak (where it can be
+                        // written) before it is deleted, so a crash between the Delete and the
+                        // Move still leaves the complete .tmp, and the .bak, for Load to recover
+                        // from.
                         File.Delete(path);
                     }
                 }

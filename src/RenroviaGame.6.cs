@@ -141,11 +141,11 @@ namespace Renrovia
                 ScheduleDrops(Flight.ToTime(startStep));
                 if (isHomeSong)
                 {
-                    // Countdown ticks are scheduled at song times 3, 2 and 1 beats before control
-                    // begins, so they stay locked to the music.
+                    // Countdown ticks are scheduled at song times 3, 2 and 1 counted beats before
+                    // control begins, so they stay locked to the music and to the numbers shown.
                     for (int beat = 3; beat >= 1; beat--)
                     {
-                        snd.PlayAtSongTime("countdown", controlT - beat * map.Beat, 0.5f);
+                        snd.PlayAtSongTime("countdown", controlT - beat * CountBeat, 0.5f);
                     }
                 }
             }

@@ -58,7 +58,7 @@ namespace Renrovia
                 // between is ignored.
                 if (at == 0 || at >= PartyStartRow) { partySel = at; confirm = true; }
             }
-            if (!confirm && fresh == null && Party.Count == 0 && Controls.Confirm()) confirm = false;
+            if (!confirm && fresh == null && Party.Count == 0 && Controls.Confirm()) confirm = true;
             if (Controls.Back())
             {
                 snd.Play("ui_back", 0.6f);

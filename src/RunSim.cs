@@ -83,6 +83,14 @@ namespace Renrovia
             DeathEnt = -1;
             Combo = 0;
             Events.Clear();
+            // A respawn behind the death step flies that stretch again: the planned taps, portals
+            // and rings from here on are live once more, while the notes and coins taken keep
+            // their count.
+            tapPtr = Level.TapLowerBound(Step);
+            eventPtr = Level.LowerBound(Step);
+            scanLo = Math.Min(scanLo, Level.LowerBound(Step - 400));
+            for (int i = eventPtr; i < Used.Length; i++)
+                if (Level.Ents[i].Kind != EntKind.Note && Level.Ents[i].Kind != EntKind.Coin) Used[i] = false;
         }
 
         public float X => (float)Level.XAtStep(Step);

@@ -211,8 +211,10 @@ namespace Renrovia
             // Tiny rate changes are ignored so that repeated calls do not keep re-anchoring the
             // clock and clearing scheduled cues.
             if (System.Math.Abs(r - Rate) < 1e-5) return;
-            // Re-anchor first, otherwise the clock leaps when the rate changes mid-song.
-            if (running && music.clip != null && tape == null)
+            // Re-anchor first, otherwise the clock leaps when the rate changes mid-song. A fade
+            // leaves the clock running and the pitch alone, so it re-anchors too; a tape stop has
+            // stopped the clock.
+            if (running && music.clip != null)
             {
                 // Cues already queued were placed at DSP times computed with the old rate, so they
                 // would now land off-beat.
@@ -230,8 +232,8 @@ namespace Renrovia
                 return;
             }
             Rate = r;
-            // While a tape stop or fade owns the pitch, only Rate is stored. StopTape and the
-            // coroutine end put it back onto the source.
+            // While a tape stop owns the pitch, only Rate is stored. StopTape and the coroutine
+            // end put it back onto the source.
             if (tape == null) music.pitch = (float)r;
         }
 

@@ -188,6 +188,9 @@ namespace Renrovia
             // Icons are hidden here and switched on per visible link in LateUpdate, so rows reused
             // from a longer earlier page never keep a stale icon.
             for (int i = 0; i < iconBg.Count; i++) { iconBg[i].gameObject.SetActive(false); iconFg[i].gameObject.SetActive(false); }
+            // Show turned every row on again, and LateUpdate manages only this page's lines, so rows
+            // left from a longer earlier page are switched off once more.
+            for (int i = lines.Count; i < pool.Count; i++) pool[i].gameObject.SetActive(false);
             hoverLink = -1;
             hint.Set("");
             pressing = dragging = false;
@@ -362,6 +365,8 @@ namespace Renrovia
             {
                 if (lines[i].Style != Style.Link || string.IsNullOrEmpty(lines[i].Url)) continue;
                 float y = winTop + ys[i] + scroll;
+                // Only a row inside the content window is drawn, so only such a row can be hit.
+                if (y >= winTop + 0.3f || y <= -halfH + 0.7f) continue;
                 if (Mathf.Abs(p.y - y) < 0.32f && p.x > linkLeft - 0.2f && p.x < linkLeft + 0.62f + pool[i].Width + 0.2f)
                     return i;
             }

@@ -158,6 +158,25 @@ namespace Renrovia.Tests
             Assert.DoesNotContain(drums.Zone, z => (z & Flight.ZoneGlide) != 0);
         }
 
+        /// <summary>The small-form card turns the dove small from bar 1 to the end, also on a song
+        /// whose build into the drop is a thermal.</summary>
+        [Fact]
+        public void SmallForm_TurnsTheDoveSmall_ThroughTheThermal()
+        {
+            LevelGen.Tier = 1; LevelGen.Featherweight = true; LevelGen.Mirror = false;
+            try
+            {
+                SongMap m = SongAnalyzer.Analyze(Drums(120, 64, 0, bar => bar < 12 ? 0.3 : 1), Rate, "DROP", null);
+                Level level = LevelGen.Build(m, 20261113);
+
+                Assert.Contains(level.Zone, z => (z & Flight.ZoneThermal) != 0);
+                Assert.Contains(level.Ents, e => e.Kind == EntKind.SizePortal && e.A > 0.5f);
+                Assert.True(level.PlannedState(level.StepAtBar(2)).Mini);
+                Assert.True(level.PlannedState(level.FinishStep - 1).Mini);
+            }
+            finally { LevelGen.Featherweight = false; }
+        }
+
         [Theory]
         [InlineData("silence", "song too quiet")]
         [InlineData("noise", "no beat found")]

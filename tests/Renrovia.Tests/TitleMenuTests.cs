@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Renrovia;
 using UnityEngine;
 using Xunit;
@@ -94,6 +95,52 @@ namespace Renrovia.Tests
             Game.Wait(0.5f);
             foreach (string key in (toOptions + " enter " + row).Split(' ', StringSplitOptions.RemoveEmptyEntries)) Game.Tap(key);
             Assert.True(Game.Shows(after), string.Join(" | ", Game.Texts()));
+        }
+
+        /// <summary>The credits, opened after the longer achievements page, show none of its rows.</summary>
+        [Fact]
+        public void Credits_OpenedAfterTheAchievements_ShowOnlyTheirOwnRows()
+        {
+            Pick("leftArrow downArrow");
+            Assert.True(Game.Shows("REACH 25% ON ANY SONG"));
+            Game.Tap("escape");
+            Game.Tap("downArrow");
+            Game.Tap("enter");
+            Game.Wait(0.5f);
+
+            var own = TextPage.Credits().Select(l => l.Text).Concat(new[] { "CREDITS", "<  BACK" }).ToArray();
+            Assert.True(Game.Shows("A GAME BY"));
+            Assert.All(Game.Texts(), t => Assert.Contains(t, own));
+        }
+
+        /// <summary>A credits link opens on a click on its row, and not once the row has scrolled up
+        /// behind the title, out of the window.</summary>
+        [Fact]
+        public void CreditsLink_OpensOnAClick_OnlyWhileItsRowIsInTheWindow()
+        {
+            Pick("upArrow upArrow");
+            var page = (TextPage)Game.Field("page");
+            int row = TextPage.Credits().FindIndex(l => l.Style == TextPage.Style.Link);
+            float Field(string name) => (float)typeof(TextPage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+            // Where the page draws the row: the window top plus its layout offset plus the scroll.
+            float RowY() => Field("winTop") + ((System.Collections.Generic.List<float>)typeof(TextPage)
+                .GetField("ys", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page))[row] + Field("scroll");
+            string ClickRowAt(float y)
+            {
+                while (RowY() < y) Game.Wait(Game.Dt);
+                // The page's 10.8-unit space fills the screen.
+                float x = Field("linkLeft") + 0.9f, halfW = Field("halfW");
+                UnityEngine.InputSystem.Mouse.current.position.Set(new Vector2((x / halfW + 1f) / 2f * Screen.width, (RowY() / 5.4f + 1f) / 2f * Screen.height));
+                var log = new StringWriter();
+                var stdout = Console.Out;
+                Console.SetOut(log);
+                try { Game.Wait(Game.Dt); Game.Tap("<Mouse>/leftButton"); }
+                finally { Console.SetOut(stdout); }
+                return log.ToString();
+            }
+
+            Assert.Contains("RENROVIA open link: " + TextPage.Credits()[row].Url, ClickRowAt(0f));
+            Assert.DoesNotContain("open link", ClickRowAt(4.3f));   // under the title
         }
 
         /// <summary>
