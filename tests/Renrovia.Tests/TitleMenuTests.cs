@@ -121,15 +121,14 @@ namespace Renrovia.Tests
             Pick("upArrow upArrow");
             var page = (TextPage)Game.Field("page");
             int row = TextPage.Credits().FindIndex(l => l.Style == TextPage.Style.Link);
-            float Field(string name) => (float)typeof(TextPage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+            T Field<T>(string name) => (T)typeof(TextPage).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
             // Where the page draws the row: the window top plus its layout offset plus the scroll.
-            float RowY() => Field("winTop") + ((System.Collections.Generic.List<float>)typeof(TextPage)
-                .GetField("ys", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page))[row] + Field("scroll");
+            float RowY() => Field<float>("winTop") + Field<System.Collections.Generic.List<float>>("ys")[row] + Field<float>("scroll");
             string ClickRowAt(float y)
             {
                 while (RowY() < y) Game.Wait(Game.Dt);
                 // The page's 10.8-unit space fills the screen.
-                float x = Field("linkLeft") + 0.9f, halfW = Field("halfW");
+                float x = Field<float>("linkLeft") + 0.9f, halfW = Field<float>("halfW");
                 UnityEngine.InputSystem.Mouse.current.position.Set(new Vector2((x / halfW + 1f) / 2f * Screen.width, (RowY() / 5.4f + 1f) / 2f * Screen.height));
                 var log = new StringWriter();
                 var stdout = Console.Out;
