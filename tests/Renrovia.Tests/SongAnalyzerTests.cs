@@ -26,7 +26,7 @@ namespace Renrovia.Tests
             Directory.Delete(dir, true);
         }
 
-        /// <summary>What Boot does with `-customsong path` (RenroviaGame.5.cs), which a test can't put on
+        /// <summary>What Boot does with `-customsong path` (RenroviaGame.Boot.cs), which a test can't put on
         /// the command line: it names the song after the file and starts the game's loading coroutine.</summary>
         static void StartCustomSong(string path)
         {
