@@ -223,9 +223,9 @@ namespace Renrovia
             int n = level.Zone.Length;
             while (i < n)
             {
-                if ((level.Zone[i] & 4) == 0) { i++; continue; }
+                if ((level.Zone[i] & Flight.ZoneGlide) == 0) { i++; continue; }
                 int end = i;
-                while (end < n && (level.Zone[end] & 4) != 0) end++;
+                while (end < n && (level.Zone[end] & Flight.ZoneGlide) != 0) end++;
                 glides++;
                 // From the second glide on, a glide lasting at least 1.5 beats can get a shelf,
                 // provided a path sample exists at its end.
@@ -239,7 +239,7 @@ namespace Renrovia
                     // crossing the gate's width plus its own radius. Speed is floored at 4 to keep
                     // it bounded. Example: speed 8 and radius 0.3 give (0.45 + 0.3 + 0.05) / 8 ×
                     // 240 = 24 steps.
-                    int half = (int)Math.Ceiling((GateWidth / 2.0 + radius + 0.05) / Math.Max(4d, level.SpeedAt(Flight.ToTime(mid))) / (1.0 / 240));
+                    int half = (int)Math.Ceiling((GateWidth / 2.0 + radius + 0.05) / Math.Max(4d, level.SpeedAt(Flight.ToTime(mid))) / Flight.Step);
                     float top = float.MinValue;
                     for (int s = mid - half; s <= mid + half; s++)
                         if (s >= 0 && s < level.PathY.Length) top = Math.Max(top, level.PathY[s]);
@@ -312,7 +312,7 @@ namespace Renrovia
                     int step = decisions[k];
                     // Bolts stay two beats from portals and out of landing and glide zones (bits 2
                     // and 4).
-                    if (step < 0 || step >= level.PathY.Length || PortalWithin(portalSteps, step, clear) || (level.ZoneAt(step) & 6) != 0) continue;
+                    if (step < 0 || step >= level.PathY.Length || PortalWithin(portalSteps, step, clear) || (level.ZoneAt(step) & (Flight.ZoneStoop | Flight.ZoneGlide)) != 0) continue;
                     bool nearCheckpoint = false;
                     foreach (int cp in checkpoints)
                         if (Math.Abs(cp - step) < clear) nearCheckpoint = true;
@@ -1157,12 +1157,12 @@ namespace Renrovia
             for (int si = 0; si < sectionCount; si++)
             {
                 if (styles[si].Thermal)
-                    FillZone(level, map.BarTime(map.sections[si].startBar), map.BarTime(map.sections[si].endBar), 1);
+                    FillZone(level, map.BarTime(map.sections[si].startBar), map.BarTime(map.sections[si].endBar), Flight.ZoneThermal);
             }
             foreach (int landing in dropLandings)
-                FillZone(level, map.BarTime(landing), map.BarTime(landing + 1), 2);
+                FillZone(level, map.BarTime(landing), map.BarTime(landing + 1), Flight.ZoneStoop);
             foreach (var span in GlideSpans(map, styles))
-                FillZone(level, map.BarTime(span.Item1), map.BarTime(span.Item2), 4);
+                FillZone(level, map.BarTime(span.Item1), map.BarTime(span.Item2), Flight.ZoneGlide);
 
             // One decision per eighth note.
             var decisions = new List<int>();
@@ -1943,10 +1943,10 @@ namespace Renrovia
                     Flight.Flap(ref b, Flight.FlapVelocity(beat, in b));
                     break;
                 case 2:
-                    Flight.Flap(ref b, Flight.FlapVelocity(beat, in b) * 1.5);
+                    Flight.Flap(ref b, Flight.FlapVelocity(beat, in b) * Flight.OrbMultiplier);
                     break;
                 case 3:
-                    Flight.Flap(ref b, Flight.FlapVelocity(beat, in b) * 1.6);
+                    Flight.Flap(ref b, Flight.FlapVelocity(beat, in b) * Flight.RingMultiplier);
                     break;
             }
         }
@@ -1969,7 +1969,7 @@ namespace Renrovia
         // Flags: 1 = flipped, 2 = mini, 4 = swooping, 8 = holding.
         static void RecordFlags(Level level, int step, Bird b)
         {
-            bool gliding = b.SwoopV <= 0 && b.Held && (level.ZoneAt(step) & 4) != 0;
+            bool gliding = b.SwoopV <= 0 && b.Held && (level.ZoneAt(step) & Flight.ZoneGlide) != 0;
             // Holding (8) is set while holding in a swoop, or while holding inside a glide zone.
             level.PathFlags[step] = (byte)((b.Grav < 0 ? 1 : 0) | (b.Mini ? 2 : 0) | (b.SwoopV > 0 ? 4 : 0)
                 | ((b.SwoopV > 0 && b.Held) || gliding ? 8 : 0));
@@ -2106,7 +2106,7 @@ namespace Renrovia
                     if (near != null && !(near.Amp > 0.01f) && near.Kind == EntKind.Gate)
                     {
                         double gateSpeed = level.SpeedAt(Flight.ToTime(near.Step));
-                        int half = (int)Math.Ceiling((near.B * 0.5 + radius + 0.05) / gateSpeed / (1.0 / 240));
+                        int half = (int)Math.Ceiling((near.B * 0.5 + radius + 0.05) / gateSpeed / Flight.Step);
                         double lo = double.MaxValue;
                         double hi = double.MinValue;
                         for (int s = near.Step - half; s <= near.Step + half; s++)
@@ -2129,7 +2129,7 @@ namespace Renrovia
                 }
                 else
                 {
-                    int half = (int)Math.Ceiling((GateWidth / 2.0 + radius + 0.05) / speed / (1.0 / 240));
+                    int half = (int)Math.Ceiling((GateWidth / 2.0 + radius + 0.05) / speed / Flight.Step);
                     double lo = double.MaxValue;
                     double hi = double.MinValue;
                     for (int s = apex - half; s <= apex + half; s++)
@@ -2250,7 +2250,7 @@ namespace Renrovia
 
                 int s = decisions[k];
                 // No gates in glide zones, on wires, or within 1.25 beats of a portal.
-                if ((level.ZoneAt(s) & 4) != 0 || !float.IsNaN(level.WireAt(s)) || PortalWithin(portalSteps, s, portalClear)) continue;
+                if ((level.ZoneAt(s) & Flight.ZoneGlide) != 0 || !float.IsNaN(level.WireAt(s)) || PortalWithin(portalSteps, s, portalClear)) continue;
                 bool afterFlip = false;
                 foreach (int flip in gravSteps)
                     if (s >= flip - Flight.ToStep(map.Beat) && s <= flip + Flight.ToStep(map.Beat * 4d)) afterFlip = true;
@@ -2261,7 +2261,7 @@ namespace Renrovia
 
                 double speed = level.SpeedAt(Flight.ToTime(s));
                 double radius = Flight.Radius((level.PathFlags[s] & 2) != 0);
-                int half = (int)Math.Ceiling((GateWidth / 2.0 + radius + 0.05) / speed / (1.0 / 240));
+                int half = (int)Math.Ceiling((GateWidth / 2.0 + radius + 0.05) / speed / Flight.Step);
                 double lo = double.MaxValue;
                 double hi = double.MinValue;
                 for (int j = s - half; j <= s + half; j++)
