@@ -429,8 +429,8 @@ namespace Renrovia
             float byH = ((top - bottom - gap * (rows - 1)) / rows - textH - pad) / thumbRatio;
             // At 16:9, by width: (19.2 − 1 − 0.96)/5 − 0.12 ≈ 3.33. The smaller value wins, capped
             // at 3.4.
-            float byText = (halfW * 2f - 1f - gap * (Cols - 1)) / Cols - pad;
-            thumbW = Mathf.Min(new[] { byH, byText, 3.4f });
+            float byW = (halfW * 2f - 1f - gap * (Cols - 1)) / Cols - pad;
+            thumbW = Mathf.Min(new[] { byH, byW, 3.4f });
             thumbH = thumbW * thumbRatio;
             cardW = thumbW + pad;
             cardH = thumbH + pad + textH;
@@ -478,11 +478,11 @@ namespace Renrovia
             {
                 // Room is always kept for three detail lines, whatever the current page uses, so
                 // the panel does not resize between pages.
-                int bn = 3;
+                int detailLines = 3;
                 bigW = Mathf.Min(halfW * 2f - 3.4f, 13.5f);
                 // Never taller than the screen: the picture shrinks to leave room for the words.
                 bigThumbW = bigW - 0.5f;
-                float twoLayerH = 1.2f + bn * 0.45f;
+                float twoLayerH = 1.2f + detailLines * 0.45f;
                 // At 16:9 the picture is height-limited: min(13.0 × 9/16 ≈ 7.31, 10.8 − 1.4 − 2.55
                 // − 0.5 = 6.35) = 6.35.
                 bigThumbH = Mathf.Min(bigThumbW * thumbRatio, halfH * 2f - 1.4f - twoLayerH - 0.5f);
@@ -859,9 +859,9 @@ namespace Renrovia
                         s.Target = x => 0.15f * Mathf.Sin(2f * Mathf.PI * x / 2.8f);
                         // pathB is the clearing run, the plain sine. s is then changed to drop to
                         // -0.62 after 2.3, so path is the run that crashes.
-                        var b2 = new Script { L = s.L, Target = s.Target };
+                        var clearing = new Script { L = s.L, Target = s.Target };
                         s.Target = x => x < 2.3f ? 0.15f * Mathf.Sin(2f * Mathf.PI * x / 2.8f) : -0.62f;
-                        pathB = Path.Run(b2);
+                        pathB = Path.Run(clearing);
                         break;
                     // Any kind not listed above lands here. Only Zen is expected.
                     default: // Zen: a smooth arc, like the notes card
@@ -1056,7 +1056,7 @@ namespace Renrovia
                 switch (kind)
                 {
                     case Kind.Flap:
-                        for (int i = 0; i < 4; i++) GateAt(p, 0.8f + i * VW, 0.36f, A);
+                        for (int i = 0; i < 4; i++) GateAt(p, 0.8f + i * 1.6f, 0.36f, A);
                         break;
                     case Kind.KickGates:
                         // Every gate on the beat.
@@ -1065,13 +1065,13 @@ namespace Renrovia
                     case Kind.MovingGates:
                         for (int i = 0; i < 3; i++)
                         {
-                            float tc = 0.6f + i * VW;
+                            float tc = 0.6f + i * 1.6f;
                             for (int copy = -1; copy <= 1; copy++)
                             {
                                 float gx = XAt(tc, copy);
                                 if (Mathf.Abs(gx) > VW + 0.3f) continue;
                                 float yy = p.YAt(tc)
-                                    + 0.42f * Mathf.Sin(2f * Mathf.PI * ((t - (tc + copy * L)) / VW));
+                                    + 0.42f * Mathf.Sin(2f * Mathf.PI * ((t - (tc + copy * L)) / 1.6f));
                                 Gate(gx, yy, 0.32f, A);
                             }
                         }
@@ -1103,8 +1103,8 @@ namespace Renrovia
                     case Kind.Coins:
                     {
                         // The coin sits above the easy line.
-                        GateAt(p, 0.9f, Beat, A);
-                        GateAt(p, 3.7f, Beat, A);
+                        GateAt(p, 0.9f, 0.4f, A);
+                        GateAt(p, 3.7f, 0.4f, A);
                         float tc = 2.35f;
                         float spin = t * 5f;
                         for (int copy = -1; copy <= 1; copy++)
@@ -1118,14 +1118,14 @@ namespace Renrovia
                             Coin(gx, p.YAt(tc), A * EdgeFade(gx), spin);
                         }
                         // The three coin slots; the first fills once the dove takes it.
-                        bool tk2 = t >= tc;
+                        bool taken = t >= tc;
                         for (int i = 0; i < 3; i++)
                         {
                             float dx = 1.18f + i * 0.14f;
                             float dy = 0.76f;
                             // Only the first slot fills, and only after the pickup time in this
                             // loop. It empties again when the clip wraps.
-                            bool show = tk2 && i == 0;
+                            bool show = taken && i == 0;
                             Spr(Gfx.RingThin, Gfx.Add, 8, dx, dy, 0.11f, 0.11f, Gfx.WithA(WorldView.CoinColor, 0.55f * A));
                             if (show)
                             {
@@ -1133,7 +1133,7 @@ namespace Renrovia
                                 Spr(Gfx.Disc, Gfx.Alpha, 8, dx, dy, 0.08f * Gfx.EaseOutBack(swell), 0.08f * Gfx.EaseOutBack(swell), Gfx.WithA(WorldView.CoinColor, A));
                             }
                         }
-                        if (tk2 && t - tc < 0.45f) Burst(DoveX, p.YAt(tc), t - tc, WorldView.CoinColor, 8, 0.5f, A);
+                        if (taken && t - tc < 0.45f) Burst(DoveX, p.YAt(tc), t - tc, WorldView.CoinColor, 8, 0.5f, A);
                         break;
                     }
                     case Kind.Saws:
@@ -1211,7 +1211,7 @@ namespace Renrovia
                             RingThing(gx, p.YAt(tc), t - (tc + copy * L), A * EdgeFade(gx));
                         }
                         GateAt(p, 1.95f, 0.3f, A);
-                        GateAt(p, 3.6f, Beat, A);
+                        GateAt(p, 3.6f, 0.4f, A);
                         break;
                     }
                     case Kind.Glide:
@@ -1237,8 +1237,8 @@ namespace Renrovia
                                     Gfx.WithA(c, (held ? 0.5f : 0.3f) * twinkle * A * EdgeFade(gx)));
                             }
                         }
-                        GateAt(p, 0.6f, Beat, A);
-                        GateAt(p, 4.6f, Beat, A);
+                        GateAt(p, 0.6f, 0.4f, A);
+                        GateAt(p, 4.6f, 0.4f, A);
                         // One follower appears once the glide has been held to its end at 3.8.
                         flockCount = t >= 3.8f ? 1 : 0;
                         if (t >= 3.8f && t < 4f + 0.3f) Burst(DoveX, p.YAt(3.8f), t - 3.8f, Color.Lerp(primary, Color.white, 0.5f), 8, 0.6f, A);
@@ -1265,13 +1265,13 @@ namespace Renrovia
                         // The zigzag to follow, drawn ahead of the dove.
                         for (int i = 0; i < 70; i++)
                         {
-                            float och = 1.2f + i * 0.04f;
-                            if (och > 3.6f) break;
+                            float tc = 1.2f + i * 0.04f;
+                            if (tc > 3.6f) break;
                             for (int copy = -1; copy <= 1; copy++)
                             {
-                                float gx = XAt(och, copy);
+                                float gx = XAt(tc, copy);
                                 if (gx < DoveX + 0.05f || Mathf.Abs(gx) > VW) continue;
-                                Spr(Gfx.Disc, Gfx.AddHot, 4, gx, p.YAt(och), 0.028f, 0.028f, Gfx.WithA(WorldView.SwoopColor, 0.85f * A * EdgeFade(gx)));
+                                Spr(Gfx.Disc, Gfx.AddHot, 4, gx, p.YAt(tc), 0.028f, 0.028f, Gfx.WithA(WorldView.SwoopColor, 0.85f * A * EdgeFade(gx)));
                             }
                         }
                         GateAt(p, 0.5f, 0.38f, A);
@@ -1294,24 +1294,24 @@ namespace Renrovia
                     case Kind.Zen:
                     {
                         // A bump on the low gate costs one of the two doves, and the run goes on.
-                        GateAt(p, 0.8f, Beat, A);
-                        float hearts = 2.6f;
+                        GateAt(p, 0.8f, 0.4f, A);
+                        float bump = 2.6f;
                         for (int copy = -1; copy <= 1; copy++)
                         {
-                            float gx = XAt(hearts, copy);
+                            float gx = XAt(bump, copy);
                             if (Mathf.Abs(gx) > VW + 0.3f) continue;
-                            float gy = p.YAt(hearts) - 0.24f;
+                            float gy = p.YAt(bump) - 0.24f;
                             Gate(gx, gy, 0.26f, A);
-                            float age = t - (hearts + copy * L);
+                            float age = t - (bump + copy * L);
                             if (age >= 0f && age < 0.5f) Burst(DoveX, gy + 0.27f, age, Color.white, 8, Beat, A * 0.7f);
                         }
-                        GateAt(p, 4.4f, Beat, A);
+                        GateAt(p, 4.4f, 0.4f, A);
                         // Two followers are shown before the bump and one after it. The one lost
                         // in the bump is drawn separately as it drifts.
-                        flockCount = t >= hearts ? 1 : 2;
+                        flockCount = t >= bump ? 1 : 2;
                         // This counts seconds since the bump, or is -1 before it. DrawFlock uses
                         // it to float the lost dove away.
-                        zenDrift = t >= hearts ? t - hearts : -1f;
+                        zenDrift = t >= bump ? t - bump : -1f;
                         break;
                     }
                 }
@@ -1501,7 +1501,7 @@ namespace Renrovia
                     float a = A * EdgeFade(x);
                     Spr(Gfx.Beam, Gfx.Add, 3, x, 0f, 0.14f, 1.8f, Gfx.WithA(WorldView.BigColor, 0.32f * a));
                     Spr(Gfx.Diamond, Gfx.AddHot, 7, x, p.YAt(tc), 0.13f, 0.13f, Gfx.WithA(WorldView.BigColor, a));
-                    Spr(Gfx.Glow, Gfx.Add, 6, x, p.YAt(tc), Beat, Beat, Gfx.WithA(WorldView.BigColor, 0.45f * a));
+                    Spr(Gfx.Glow, Gfx.Add, 6, x, p.YAt(tc), 0.4f, 0.4f, Gfx.WithA(WorldView.BigColor, 0.45f * a));
                 }
             }
 
@@ -1624,7 +1624,7 @@ namespace Renrovia
                         // A launch sets the velocity outright, which overrides any fall. It is
                         // scaled by flap and gravity, so a small or flipped dove is thrown by that
                         // amount in its own "up" direction.
-                        foreach (var L in s.Launch) if (L.x >= tt && L.x < tn) vgo = gv * flap * L.y;
+                        foreach (var launch in s.Launch) if (launch.x >= tt && launch.x < tn) vgo = gv * flap * launch.y;
                         // In swoop, holding climbs and letting go dives; no taps.
                         if (!swoop && !want)
                         {

@@ -62,7 +62,7 @@ namespace Renrovia
                             : 0.5 * en[bi] + 0.3 * dr[bi] + 0.2 * hh[bi];
             // The range floor of 0.18 stops a flat song from stretching tiny differences to 0..1;
             // values are then clamped to 0..1.
-            double lo = Percentile(I, 0.08), hiv = Math.Max(Percentile(I, 0.95) - lo, 0.18);
+            double lo = Percentile(I, 0.08), range = Math.Max(Percentile(I, 0.95) - lo, 0.18);
             var outArr = new float[bars];
             for (int bi = 0; bi < bars; bi++)
             {
@@ -70,7 +70,7 @@ namespace Renrovia
                 // Each bar averages with the bar before it, so a bar's level lags a sudden change
                 // by half.
                 for (int k = bi - 1; k <= bi; k++) if (k >= 0 && k < bars)
-                { sum += Math.Max(0.0, Math.Min(1.0, (I[k] - lo) / hiv)); n++; }
+                { sum += Math.Max(0.0, Math.Min(1.0, (I[k] - lo) / range)); n++; }
                 outArr[bi] = sum > 0 ? (float)(sum / n) : 0f;
             }
             cache.Add(map, outArr);
@@ -360,7 +360,7 @@ namespace Renrovia
             }
             else
             {
-                bool noImitation = false; int cycle = 0;
+                bool dropped = false; int cycle = 0;
                 for (int i = 0; i < count; i++)
                 {
                     var s = secs[i];
@@ -380,7 +380,7 @@ namespace Renrovia
                         // the section before it) to be a first drop or final.
                         bool notch = v - below >= 0.08f;
                         if (atEnd) names[i] = notch ? "final" : "final2";
-                        else { names[i] = (notch && !noImitation) ? "drop" : "drop2"; if (names[i] == "drop") noImitation = true; }
+                        else { names[i] = (notch && !dropped) ? "drop" : "drop2"; if (names[i] == "drop") dropped = true; }
                     }
                     else if (i + 1 < count && Hot(i + 1) && lv[i + 1] - v >= 0.15f && bars <= 12) names[i] = "build";
                     else if (v > loT && v < (loT + hiT) * 0.5f) names[i] = "verse";
@@ -486,26 +486,26 @@ namespace Renrovia
                 if ((HotStyle(s.style) && cur - prev >= 0.08f) || (cur - prev >= 0.30f))
                 {
                     // An anchored peak within the next 8 bars takes the drop.
-                    bool heroRun = false;
+                    bool anchorAhead = false;
                     // Skips a rise when an anchor starts 1 to 8 bars after it.
-                    foreach (int a in anchorStyle.Keys) if (a - s.startBar > 0 && a - s.startBar <= 8) heroRun = true;
-                    if (heroRun) continue;
+                    foreach (int a in anchorStyle.Keys) if (a - s.startBar > 0 && a - s.startBar <= 8) anchorAhead = true;
+                    if (anchorAhead) continue;
                     // Before the first anchored peak, only a rise out of a dip (below 0.25) counts.
                     if (s.startBar < firstPeakBar && prev >= 0.25f) continue;
                     if (map.sections[i - 1].style == "intro") continue;
                     intensityPeaks.Add(s.startBar);
                 }
             }
-            var dbl = new List<int>(anchors);
+            var dropBars = new List<int>(anchors);
             foreach (int p in intensityPeaks)
             {
                 bool near = false;
                 // Anchors go in first, so they win over any rise within 8 bars; a rise is also
                 // dropped if 8 bars from an earlier kept rise.
-                foreach (int a in dbl) if (Math.Abs(a - p) < 8) near = true;
-                if (!near) dbl.Add(p);
+                foreach (int a in dropBars) if (Math.Abs(a - p) < 8) near = true;
+                if (!near) dropBars.Add(p);
             }
-            dbl.Sort(); map.plan.dropBars = dbl.ToArray();
+            dropBars.Sort(); map.plan.dropBars = dropBars.ToArray();
             map.plan.gravity = DropSpansIn(map, map.plan.gravity, true);
             map.plan.mini = DropSpansIn(map, map.plan.mini, false);
         }

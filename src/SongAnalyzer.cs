@@ -318,7 +318,7 @@ namespace Renrovia
                 finishBar = finish,
                 gravity = gravity.ToArray(),
                 mini = mini.ToArray(),
-                coinBars = new[] { finish * 30 / 76, finish * 44 / 76, finish * 63 / 76 },
+                coinBars = new[] { finish * 30 / LevelPlan.DefaultFinishBar, finish * 44 / LevelPlan.DefaultFinishBar, finish * 63 / LevelPlan.DefaultFinishBar },
                 dropBars = drops.ToArray(),
                 seed = 0,
             };
