@@ -104,11 +104,11 @@ namespace Renrovia
                 var acc = accents;
                 if (acc != null) foreach (var (fromBar, toBar, kind) in acc)
                 {
-                    double at = map.BarTime(fromBar), ia = map.BarTime(toBar);
+                    double at = map.BarTime(fromBar), impactAt = map.BarTime(toBar);
                     // Kind 1 freezes effects for the length of the transition, from fromBar to
                     // toBar. The impact still lands at toBar for every kind.
-                    if (kind == 1 && lastDropCheck < at && t >= at) freezeUntil = (float)(ia - at);
-                    if (lastDropCheck < ia && t >= ia)
+                    if (kind == 1 && lastDropCheck < at && t >= at) freezeUntil = (float)(impactAt - at);
+                    if (lastDropCheck < impactAt && t >= impactAt)
                     {
                         // Every kind except 2 gets the larger impact. Max() keeps a drop flash on
                         // the same frame from being weakened.
@@ -117,10 +117,10 @@ namespace Renrovia
                         shake = Mathf.Max(shake, big ? 0.28f : 0.2f);
                         zoomPunch = Mathf.Max(zoomPunch, big ? 0.06f : 0.045f);
                         chroma = Mathf.Max(chroma, 0.02f);
-                        var at2 = BirdPos();
-                        Fx.Shockwave(at2, Color.white, 0.35f, big ? 7f : 5.5f, 0.55f);
+                        var birdAt = BirdPos();
+                        Fx.Shockwave(birdAt, Color.white, 0.35f, big ? 7f : 5.5f, 0.55f);
                         if (state == State.Playing && !Sim.IsAuto) Controls.Rumble(0.25f, 0.35f, 0.14f);
-                        Fx.Burst(at2, big ? 26 : 16, pal.Primary, 5f, 16f, 0.6f, 0.3f, Shape.Streak, 1.2f, 0, 0, 360, true, true);
+                        Fx.Burst(birdAt, big ? 26 : 16, pal.Primary, 5f, 16f, 0.6f, 0.3f, Shape.Streak, 1.2f, 0, 0, 360, true, true);
                     }
                 }
             }
@@ -156,7 +156,7 @@ namespace Renrovia
             float sp = (float)Level.SpeedAt(t);
             // The zoom widens 0.3 per unit of speed above 8; e.g. speed 12 gives 6.2 + 1.2 = 7.4
             // before the mini and export factors.
-            float wantOrtho = (6.2f + Mathf.Max(0, (float)sp - 8f) * 0.3f)
+            float wantOrtho = (6.2f + Mathf.Max(0, sp - 8f) * 0.3f)
                 * (Sim.Bird.Mini && state != State.Title ? 1.15f : 1f)
                 * ExportOrthoScale;
             if (camOrtho <= 0) camOrtho = wantOrtho; // so the very first zoom-out tick never explodes
@@ -198,9 +198,9 @@ namespace Renrovia
             float px = (float)Level.XAt(t); // level-space lead
             // Draw the bird where it is this rendered frame, not where the last physics step left it.
             double o = (state == State.Dead || preroll) ? 0
-                : Math.Min(1.0 / 240.0, Math.Max(0, t - Flight.ToTime(Sim.Step)));
-            double gAccel = 30.0 * (Sim.Bird.G > 0 ? Sim.Bird.G : 1.0)
-                * (Sim.Bird.Hang > 0 ? (1.0 - Sim.Bird.Hang / 60.0) : 1.0);
+                : Math.Min(Flight.Step, Math.Max(0, t - Flight.ToTime(Sim.Step)));
+            double gAccel = Flight.Gravity * (Sim.Bird.G > 0 ? Sim.Bird.G : 1.0)
+                * (Sim.Bird.Hang > 0 ? (1.0 - Sim.Bird.Hang / (double)Flight.HangSteps) : 1.0);
             // Constant-acceleration step y + v*o - ½*g*o². Grav carries the gravity sign, so
             // flipped gravity pulls the other way.
             float py = (float)(Sim.Bird.Y + Sim.Bird.Vy * o - 0.5 * gAccel * Sim.Bird.Grav * o * o);
@@ -231,7 +231,7 @@ namespace Renrovia
             world.BirdX = px;
             world.BirdY = py;
             world.Preroll = preroll && state == State.Playing;
-            world.Speed = (float)sp;
+            world.Speed = sp;
             world.Mirrored = false;
             world.Grav = Sim.Bird.Grav;
             world.Rain = Mathf.MoveTowards(world.Rain, style == "breakdown" || style == "bridge" || style == "outro" ? 1f : (style == "verse" ? 0.5f : 0f), dt * 0.5f);
@@ -337,13 +337,12 @@ namespace Renrovia
                 hud.Coins(Sim.CoinMask, coinMask, practice, state != State.Title);
             }
 
-            bool pre = preroll;
             float beat = (float)(map.ToBeat(t) - map.ToBeat(Flight.ToTime(runStartStep)));
             // A run starting at step 0 counts beats from song time directly, without the
             // runStartStep offset.
             if (runStartStep == 0) beat = (float)map.ToBeat(t);
             hud.CountIn(beat, false);
-            if (!partyRun) dove.SetGhost(pre ? 0.7f : 1f);
+            if (!partyRun) dove.SetGhost(preroll ? 0.7f : 1f);
             SchoolSlowTick();
             Controls.WatchPads();
             SchoolHint(t);

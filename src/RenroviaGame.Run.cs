@@ -197,7 +197,7 @@ namespace Renrovia
             zenFalls++;
             ZenOnFall();
             flock?.OnMiss();
-            Fx.Burst(at, 14, Color.Lerp(SongSelect.ZenColor, Color.white, 0.4f), 1.5f, 4.5f, SlowIn,
+            Fx.Burst(at, 14, Color.Lerp(SongSelect.ZenColor, Color.white, 0.4f), 1.5f, 4.5f, 0.9f,
                 0.16f, Shape.Sparkle, 2.5f, -1.5f, 90f, 360f, false, true);
             Fx.Shockwave(at, SongSelect.ZenColor, 0.12f, 1.6f, 0.6f);
             // After a zen fall the bird is set back to flying half a beat after the current step,
@@ -300,7 +300,7 @@ namespace Renrovia
             {
                 if (!(ManualClock))
                 {
-                    snd.Play("complete", SlowIn, 1f);
+                    snd.Play("complete", 0.9f, 1f);
                 }
                 flash = 0.6f;
                 flashColor = Color.white;
@@ -463,7 +463,7 @@ namespace Renrovia
             }
             // Sim steps are 1/240 s each (0.0041666… s), so a song time of 2.0 s targets step 480;
             // the same divisor converts press times in TickPlaying and both must stay in step.
-            int target = (int)Math.Floor(t / 0.004166666666666667);
+            int target = (int)Math.Floor(t / Flight.Step);
             if (partyRun && (state == RenroviaGame.State.Playing || state == RenroviaGame.State.Complete))
             {
                 PartyStep(target);
@@ -575,10 +575,10 @@ namespace Renrovia
                     ZenMode = (picked == SongSelect.Choice.Zen || picked == SongSelect.Choice.FlyAll)
                         && !(Party.Active && Party.Count > 0);
                     ZenSession.End();
-                    bool drift = songSelect.ChosenNeedsReload || levelStale;
+                    bool reload = songSelect.ChosenNeedsReload || levelStale;
                     levelStale = false;
                     SongSelect.ForceReload = false;
-                    LaunchPick(songSelect.Chosen, picked == SongSelect.Choice.Practice, drift,
+                    LaunchPick(songSelect.Chosen, picked == SongSelect.Choice.Practice, reload,
                         picked == SongSelect.Choice.Remix);
                 }
                 return;
@@ -633,8 +633,8 @@ namespace Renrovia
                 // The offset is kept in whole milliseconds, moved 10 ms per press and held within
                 // ±200 ms, then saved to player prefs.
                 int current = Mathf.RoundToInt((float)(snd.UserOffset * 1000.0));
-                int nudged = (kb.rightBracketKey.wasPressedThisFrame ? +10 : -10);
-                int offset = Mathf.Clamp(current + nudged, -200, 200);
+                int nudge = (kb.rightBracketKey.wasPressedThisFrame ? +10 : -10);
+                int offset = Mathf.Clamp(current + nudge, -200, 200);
                 snd.UserOffset = offset / 1000.0;
                 PlayerPrefs.SetInt(PrefOffset, offset);
                 PlayerPrefs.Save();
@@ -880,18 +880,18 @@ namespace Renrovia
                 Countdown(t);
                 return;
             }
-            while (Controls.TryTakePress(out double released))
+            while (Controls.TryTakePress(out double pressTime))
             {
                 if (live)
                 {
                     double now = Time.realtimeSinceStartupAsDouble;
                     // A press stamp from the future or more than 0.1 s old cannot be trusted, so
                     // it is replaced by the current time before it is mapped onto the song clock.
-                    if (released > now || now - released > 0.1)
+                    if (pressTime > now || now - pressTime > 0.1)
                     {
-                        released = now;
+                        pressTime = now;
                     }
-                    double at = snd.SongTimeAt(released);
+                    double at = snd.SongTimeAt(pressTime);
                     if (!Sim.Autopilot)
                     {
                         // Presses before the moment control starts are dropped, so taps made
@@ -900,7 +900,7 @@ namespace Renrovia
                         {
                             // The step is clamped to the current one, since the sim cannot apply a
                             // tap to a step it has already run.
-                            tapQueue.Add(Math.Max(Sim.Step, (int)Math.Floor(at / 0.004166666666666667)));
+                            tapQueue.Add(Math.Max(Sim.Step, (int)Math.Floor(at / Flight.Step)));
                         }
                     }
                 }
@@ -944,7 +944,7 @@ namespace Renrovia
             {
                 countShown = beatsLeft;
                 hud.Big(beatsLeft.ToString(), "", Color.white, pal.Primary, (float)CountBeat * 0.98f, 1.9f);
-                Fx.Shockwave(BirdPos(), Gfx.WithA(pal.Primary, 0.6f), 0.1f, SlowIn + (3 - beatsLeft) * 0.25f, 0.3f);
+                Fx.Shockwave(BirdPos(), Gfx.WithA(pal.Primary, 0.6f), 0.1f, 0.9f + (3 - beatsLeft) * 0.25f, 0.3f);
                 beatPulse = 1f;
                 dove.OnFlap(false);
                 return;
@@ -1021,7 +1021,7 @@ namespace Renrovia
             StepSim(t, false);
             // The bird is eased toward height 0.35 with its speed damped by the same factor, so
             // the result screen settles without depending on frame rate.
-            double ease = 1f - Math.Exp(-Time.unscaledDeltaTime * RetryCardSecs);
+            double ease = 1f - Math.Exp(-Time.unscaledDeltaTime * 2.4);
             Sim.Bird.Y += (0.35 - Sim.Bird.Y) * ease;
             Sim.Bird.Vy *= (1f - ease);
             // A finished zen track carries straight on into the next one, the way songs follow
@@ -1036,7 +1036,7 @@ namespace Renrovia
                 {
                     if (pp[i].Sim.Alive)
                     {
-                        double easeP = 1f - Math.Exp(-Time.unscaledDeltaTime * RetryCardSecs);
+                        double easeP = 1f - Math.Exp(-Time.unscaledDeltaTime * 2.4);
                         // Party birds are spaced 0.55 apart around 0.35; with two players they
                         // settle at 0.075 and 0.625.
                         double wantY = 0.35 + (i - (pp.Count - 1) * 0.5) * 0.55;
@@ -1044,7 +1044,7 @@ namespace Renrovia
                         pp[i].Sim.Bird.Vy *= (1f - easeP);
                     }
                 }
-                if (stateTime > resultsAt + SlowIn && live && (Party.AnyPress() || Controls.Confirm() || Controls.Back()))
+                if (stateTime > resultsAt + 0.9f && live && (Party.AnyPress() || Controls.Confirm() || Controls.Back()))
                 {
                     snd.Play("ui_select", 0.7f, 1f);
                     PartyAfterResults();
