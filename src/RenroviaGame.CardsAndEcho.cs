@@ -78,14 +78,14 @@ namespace Renrovia
             if (!paused) calmScroll += dt;
             Color c1 = pal.Primary, c2 = pal.Secondary;
             calmGlow.transform.position = new Vector3(cp.x, cp.y + halfH * 0.15f, 0f);
-            calmGlow.transform.localScale = new Vector3(halfW * SlowHold, halfH * 1.8f, 1f);
+            calmGlow.transform.localScale = new Vector3(halfW * 2.6f, halfH * 1.8f, 1f);
             calmGlow.color = Gfx.WithA(Color.Lerp(c1, c2, 0.5f), (0.05f + 0.16f * calmLoud) * calmA);
             float[] bandHs = { calmLow, calmMid, calmHigh };
             float[] bandYs = { 0.42f, 0.6f, 0.76f };
             float[] speeds = { 0.18f, 0.3f, 0.5f };
-            float[] waves = { 0.55f, SlowIn, 1.5f };
+            float[] waves = { 0.55f, 0.9f, 1.5f };
             Color[] tints = { Color.Lerp(c1, Color.black, 0.15f), Color.Lerp(c1, c2, 0.5f), Color.Lerp(c2, Color.white, 0.35f) };
-            for (int b = 0; b < 3; b++)
+            for (int b = 0; b < CalmRibbons; b++)
             {
                 float h = bandHs[b];
                 float baseY = cp.y + halfH * bandYs[b];
@@ -140,7 +140,7 @@ namespace Renrovia
                 if (low > calmLowAvg * 1.8f && strength > 0.35f)
                 {
                     int s = rippleNext;
-                    rippleNext = (rippleNext + 1) % 4;
+                    rippleNext = (rippleNext + 1) % CalmRipples;
                     Vector3 db = dove.transform.position;
                     rippleRel[s] = new Vector2(db.x - cp.x, db.y - cp.y);
                     rippleAge[s] = 0f;
@@ -174,7 +174,7 @@ namespace Renrovia
                 r.transform.localScale = new Vector3(msz, msz, 1f);
                 r.color = Gfx.WithA(moteCol[i], 0.75f * life);
             }
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < CalmRipples; i++)
             {
                 SpriteRenderer r = calmRippleR[i];
                 if (rippleAge[i] > 2.2f)
@@ -190,7 +190,7 @@ namespace Renrovia
                 float p = rippleAge[i] / 2.2f;
                 r.enabled = true;
                 r.transform.position = new Vector3(cp.x + rippleRel[i].x, cp.y + rippleRel[i].y, 0f);
-                float rsz = Mathf.Lerp(0.6f, halfH * SlowIn, Gfx.EaseOutCubic(p));
+                float rsz = Mathf.Lerp(0.6f, halfH * 0.9f, Gfx.EaseOutCubic(p));
                 r.transform.localScale = new Vector3(rsz, rsz, 1f);
                 r.color = Gfx.WithA(Color.Lerp(c1, Color.white, 0.4f), 0.32f * (1f - p) * (1f - p) * calmA);
             }
@@ -452,7 +452,7 @@ namespace Renrovia
                 {
                     echoDoves[i] = DoveAvatar.Create(transform);
                     echoDoves[i].TrailOn = i == 0;
-                    echoDoves[i].transform.localScale = Vector3.one * (i == 0 ? SlowIn : 0.6f);
+                    echoDoves[i].transform.localScale = Vector3.one * (i == 0 ? 0.9f : 0.6f);
                     echoDoves[i].SetSortingOffset(-8);
                 }
             }
@@ -552,8 +552,7 @@ namespace Renrovia
                 float dx = (float)Level.XAtStep(echoSim.Step) - (i * 0.5f);
                 // The vertical offset is multiplied by gravity, so under flipped gravity the two
                 // extras swap sides.
-                float drift = (float)echoSim.Bird.Y + (i == 0 ? 0f : (i == 1 ? 0.35f : -0.35f)) * (float)echoSim.Bird.Grav;
-                float dy = drift;
+                float dy = (float)echoSim.Bird.Y + (i == 0 ? 0f : (i == 1 ? 0.35f : -0.35f)) * (float)echoSim.Bird.Grav;
                 Color ec = Color.Lerp(pal.Top, Color.black, 0.6f);
                 ev.SetEnv(ec, Color.Lerp(ec, pal.Primary, 0.25f));
                 ev.SetGhost(i == 0 ? 0.55f : 0.35f);
@@ -595,8 +594,8 @@ namespace Renrovia
             double speed = Math.Max(4.0, Level.SpeedAt(t));
             // 0.0041666 is the length of one step in seconds, so fore is the number of steps that
             // fit 1.6 half-widths ahead. The speed floor of 4 keeps this bounded.
-            int fore = (int)(halfW * 1.6 / speed / 0.004166666666666667);
-            bool armed = Sim.Bird.Held && (Level.ZoneAt(s) & 4) != 0;
+            int fore = (int)(halfW * 1.6 / speed / Flight.Step);
+            bool armed = Sim.Bird.Held && (Level.ZoneAt(s) & Flight.ZoneGlide) != 0;
             Color gold = Color.Lerp(pal.Secondary, Color.white, armed ? 0.55f : 0.3f);
 
             ribbonTimer += dt;
@@ -608,7 +607,7 @@ namespace Renrovia
                 // Samples range from 60 steps behind to fore steps ahead. Samples outside a gap
                 // are dropped, so the dot rate depends on gap coverage.
                 int sx = s - 60 + UnityEngine.Random.Range(0, fore + 60);
-                if ((Level.ZoneAt(sx) & 4) == 0) continue;
+                if ((Level.ZoneAt(sx) & Flight.ZoneGlide) == 0) continue;
                 // The bounds check keeps sx inside PathY before it is indexed.
                 if (sx < 0 || sx >= Level.PathY.Length) continue;
                 float x = (float)Level.XAtStep(sx);
@@ -629,7 +628,7 @@ namespace Renrovia
         {
             // Leaving play clears inGlide, so a gap cut short by death or pause gives no reward.
             if (state != State.Playing || Sim.IsAuto || !Sim.Alive) { inGlide = false; return; }
-            bool glide = (Level.ZoneAt(step) & 4) != 0;
+            bool glide = (Level.ZoneAt(step) & Flight.ZoneGlide) != 0;
             // glideClean resets on entering a gap; a single frame without hold in the gap spoils
             // it.
             if (glide && !inGlide) { inGlide = true; glideClean = true; }
@@ -658,7 +657,7 @@ namespace Renrovia
             List<string> rows = new List<string>();
             rows.Add("MODE  " + Party.ModeName(Party.Mode));
             rows.Add("~" + Party.ModeLine(Party.Mode));
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < Party.MaxPlayers; i++)
             {
                 if (i < Party.Count) rows.Add("P" + (i + 1) + "  " + Party.Slots[i].Label + (!Party.Connected(i) && Party.Slots[i].Device != null ? "  (UNPLUGGED)" : ""));
                 else if (i == Party.Count) rows.Add("P" + (i + 1) + "  PRESS A BUTTON TO JOIN");
@@ -672,7 +671,7 @@ namespace Renrovia
         /// <summary>
         /// Rows 2 to 5 are the four player slots; START is the row after them.
         /// </summary>
-        int PartyStartRow { get { return 2 + 4; } }   // mode, then the hint line, then four slots
+        int PartyStartRow { get { return 2 + Party.MaxPlayers; } }   // mode, then the hint line, then four slots
 
         void OpenParty()
         {

@@ -310,7 +310,7 @@ namespace Renrovia
                     if (pn < 0) continue;
                     // Song time becomes a 240 Hz step; for example t = 1.5 s gives step 360. It is
                     // never earlier than the world step.
-                    pp[pn].Taps.Add(Math.Max(Sim.Step, (int)Math.Floor(t / (1.0 / 240.0))));
+                    pp[pn].Taps.Add(Math.Max(Sim.Step, (int)Math.Floor(t / Flight.Step)));
                 }
             }
         }
@@ -576,7 +576,7 @@ namespace Renrovia
             p.FeatherPos = at;
             // Half a beat in steps; in zen, duet and relay a fallen dove comes back this long
             // after the fall.
-            int beat = Flight.ToStep(map.Beat * 0.5);
+            int halfBeat = Flight.ToStep(map.Beat * 0.5);
 
             if (ZenMode || Party.Mode == PartyMode.Relay || Party.Mode == PartyMode.Duet)
             {
@@ -584,7 +584,7 @@ namespace Renrovia
                 else if (Party.Mode == PartyMode.Duet) p.Flock?.OnMiss();
                 else if (Party.Versus) p.Flock?.OnMiss();
                 else flock?.OnMiss();
-                p.RespawnStep = ev.Step + beat;
+                p.RespawnStep = ev.Step + halfBeat;
                 return;
             }
 
@@ -729,7 +729,7 @@ namespace Renrovia
                                 || (pp[i].OutStep == pp[winner].OutStep && pp[i].Notes > pp[winner].Notes)) winner = i;
                     Party.Wins[winner]++;
                     // Two song wins take the series.
-                    partySeriesOver = Party.Wins[winner] >= 2;
+                    partySeriesOver = Party.Wins[winner] >= Party.SeriesWins;
                     lines.Add("P" + (winner + 1) + (partySeriesOver ? " TAKES THE SERIES" : " WINS THE SONG"));
                     var sb = new System.Text.StringBuilder("WINS  ");
                     for (int i = 0; i < n; i++) sb.Append("P" + (i + 1) + " " + Party.Wins[i] + (i < n - 1 ? "   " : ""));

@@ -89,7 +89,7 @@ namespace Renrovia
             var b = p.Sim.Bird;
             // Effective gravity is 30 × G (1 when G is not positive), scaled down by Hang out of
             // 60. For example, G = 1 and Hang = 30 give 30 × 0.5 = 15.
-            double g = 30.0 * (b.G > 0 ? b.G : 1) * (b.Hang > 0 ? 1.0 - b.Hang / 60.0 : 1);
+            double g = Flight.Gravity * (b.G > 0 ? b.G : 1) * (b.Hang > 0 ? 1.0 - b.Hang / (double)Flight.HangSteps : 1);
             // This is the constant-acceleration arc y + vy·t − ½·g·grav·t², with frac as the time
             // since the last sim step.
             float y = (float)(b.Y + b.Vy * frac - 0.5 * g * b.Grav * frac * frac);
@@ -239,7 +239,7 @@ namespace Renrovia
             if (stripSecs == null)
             {
                 stripBack = Gfx.Sprite(transform, "Strip back", Gfx.Px, Gfx.Alpha, 262, Color.black);
-                stripSecs = new SpriteRenderer[CalmMotes];
+                stripSecs = new SpriteRenderer[64];
                 for (int i = 0; i < stripSecs.Length; i++)
                     stripSecs[i] = Gfx.Sprite(transform, "Strip sec " + i, Gfx.Px, Gfx.Alpha, 263, Color.white);
                 stripHeat = new SpriteRenderer[40];
@@ -402,7 +402,7 @@ namespace Renrovia
             double target;
             if (t < SlowIn) target = Mathf.SmoothStep(1, (float)SlowRate, t / SlowIn);
             else if (t < 3.5f) target = SlowRate;   // rides through the "ONE BIG HOP" beat too
-            else if (t < 4.5f) target = Mathf.SmoothStep((float)SlowRate, 1, (t - SlowIn - SlowHold) / 1f);
+            else if (t < 4.5f) target = Mathf.SmoothStep((float)SlowRate, 1, (t - SlowIn - SlowHold) / SlowOut);
             else { schoolSlow = -1; snd.SetRate(schoolBaseRate); ScheduleDrops(snd.SongTime); return; }
             // The target is a multiplier on the saved base rate, so a rate set before the lesson
             // is kept throughout.
@@ -530,7 +530,7 @@ namespace Renrovia
             foreach (var l in boltLines) l.enabled = false;
             if (state == State.Title) return;
             int used = 0;
-            double beat = map.Beat, tent = beat;
+            double beat = map.Beat;
             int nowStep = Flight.ToStep(t);
             // The scan starts 120 steps back, so bolts that struck a moment ago are still found
             // for their afterglow.
@@ -539,7 +539,7 @@ namespace Renrovia
             for (int i = first; i < Level.Ents.Count && used < boltLines.Length; i++)
             {
                 var e = Level.Ents[i];
-                if (e.Step > nowStep + Flight.ToStep(tent * 1.05)) break;
+                if (e.Step > nowStep + Flight.ToStep(beat * 1.05)) break;
                 if (e.Kind == EntKind.Bolt)
                 {
                     double bt = Flight.ToTime(e.Step);
@@ -601,8 +601,8 @@ namespace Renrovia
             double speed = System.Math.Max(4, Level.SpeedAt(t));
             // The sim runs 240 steps per second, so half the screen width in steps is halfW /
             // speed × 240. For example, 9 / 6 × 240 = 360 steps.
-            int lo = System.Math.Max(0, nowStep - (int)(halfW / speed / (1.0 / 240)));
-            int hi = System.Math.Min(Level.WireY.Length - 1, nowStep + (int)(halfW * 1.8 / speed / (1.0 / 240)));
+            int lo = System.Math.Max(0, nowStep - (int)(halfW / speed / Flight.Step));
+            int hi = System.Math.Min(Level.WireY.Length - 1, nowStep + (int)(halfW * 1.8 / speed / Flight.Step));
             int used = 0;
             for (int i = lo; i <= hi && used < 3; i++)
             {

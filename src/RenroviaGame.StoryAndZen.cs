@@ -46,7 +46,7 @@ namespace Renrovia
             double speed = Math.Max(4.0, Level.SpeedAt(t));
             // The look-ahead span is 1.5 half-widths of screen, converted to sim steps at 240 per
             // second: with halfW 8 and speed 4, 12 / 4 * 240 = 720 steps.
-            int horizon = (int)((halfW * 1.5) / speed / (1.0 / 240));
+            int horizon = (int)((halfW * 1.5) / speed / Flight.Step);
             // Dots spread evenly over that span but never closer than 6 steps apart; 720 steps
             // over 48 dots gives 15.
             int spacing = Math.Max(6, horizon / guideDots.Length);
@@ -157,7 +157,7 @@ namespace Renrovia
             echoLast16 = s16;
         }
 
-        // ====== 4b. Story layer =========================================================
+        // ====== Story layer =========================================================
 
         /// <summary>
         ///     Resolve which story levels this run is, and (for the two pickup songs) where and when the satchel falls.
@@ -356,9 +356,9 @@ namespace Renrovia
                     featherSig = Gfx.Sprite(transform, "Feather sig", Gfx.Diamond, Gfx.Add, 25, Color.white);
                 }
 
-                bool attic = state == State.Playing || state == State.Paused;
-                featherSig.enabled = attic;
-                if (!attic)
+                bool show = state == State.Playing || state == State.Paused;
+                featherSig.enabled = show;
+                if (!show)
                 {
                     return;
                 }
@@ -367,7 +367,7 @@ namespace Renrovia
                 // camera.
                 if (float.IsNaN(featherSigPos.x) || featherSigPos.x < renderX - halfW - 1f)
                 {
-                    featherSigPos = new Vector2(renderX + halfW * SlowIn, 3.2f);
+                    featherSigPos = new Vector2(renderX + halfW * 0.9f, 3.2f);
                 }
 
                 featherSigPos += new Vector2(-0.25f, -0.35f + Mathf.Sin(clock * 1.4f) * 0.25f) * dt;
@@ -472,7 +472,7 @@ namespace Renrovia
                 {
                     storyDelivered = true;
                     flock?.Add();
-                    Fx.Shockwave(letterPos, Color.white, 0.3f, 6f, SlowIn);
+                    Fx.Shockwave(letterPos, Color.white, 0.3f, 6f, 0.9f);
                     Fx.Burst(letterPos, 50, Color.white, 3f, 12f, 1.2f, 0.28f, Shape.Sparkle,
                              1.5f, 0f, 0f, 360f, false, true);
                     flash = Mathf.Max(flash, 0.35f);
@@ -490,7 +490,7 @@ namespace Renrovia
                 letterPaper.transform.position = new Vector3(letterPos.x, letterPos.y, 0f);
                 letterPaper.transform.localScale = new Vector3(0.2f, 0.14f, 1f);
                 letterPaper.transform.rotation = Quaternion.Euler(0f, 0f, 8f * Mathf.Sin(clock * 2.1f));
-                letterPaper.color = new Color(1f, 0.97f, SlowIn, 0.95f);
+                letterPaper.color = new Color(1f, 0.97f, 0.9f, 0.95f);
             }
 
             // The return beacon: a column of light in every story world but the first and the hollow — present in the sky,
@@ -501,7 +501,7 @@ namespace Renrovia
             beacon.enabled = beaconCore.enabled = beaconWanted;
             if (beaconWanted)
             {
-                bool niche = Campaign.Data.worlds[storyWorld].id == "home";
+                bool home = Campaign.Data.worlds[storyWorld].id == "home";
                 // wk grows with the world index and reaches its full value at world 6.
                 float wk = Mathf.Clamp01(storyWorld / 6f);
 
@@ -509,16 +509,16 @@ namespace Renrovia
                 float beaconX = Cam.transform.position.x + halfW * (0.92f - 0.1f * wk);
                 // Home gets a fixed tall column; other worlds grow from 2.5 up to 7.5 units with
                 // wk.
-                float height = niche ? 14f : 2.5f + 5f * wk;
+                float height = home ? 14f : 2.5f + 5f * wk;
                 // The column stands on the bottom edge of the camera view; its core glow sits at
                 // the top.
                 beacon.transform.position = new Vector3(beaconX, -Cam.orthographicSize + height * 0.5f, 0f);
-                beacon.transform.localScale = new Vector3(niche ? 2.2f : 0.35f + 0.6f * wk, height, 1f);
+                beacon.transform.localScale = new Vector3(home ? 2.2f : 0.35f + 0.6f * wk, height, 1f);
                 beacon.color = new Color(1f, 0.93f, 0.78f,
-                                         (niche ? 0.22f : 0.08f + 0.08f * wk) * (SlowIn + 0.1f * Mathf.Sin(clock * 1.3f)));
+                                         (home ? 0.22f : 0.08f + 0.08f * wk) * (0.9f + 0.1f * Mathf.Sin(clock * 1.3f)));
                 beaconCore.transform.position = new Vector3(beaconX, -Cam.orthographicSize + height, 0f);
-                beaconCore.transform.localScale = Vector3.one * (niche ? 4f : 0.8f + 1.2f * wk);
-                beaconCore.color = new Color(1f, 0.95f, 0.85f, niche ? 0.3f : 0.12f);
+                beaconCore.transform.localScale = Vector3.one * (home ? 4f : 0.8f + 1.2f * wk);
+                beaconCore.color = new Color(1f, 0.95f, 0.85f, home ? 0.3f : 0.12f);
             }
 
             // Coming home: drip the flock's headcount back one beat at a time, until it stands where it was.
@@ -543,7 +543,7 @@ namespace Renrovia
             }
         }
 
-        // ====== 4c. Zen ==============================================================
+        // ====== Zen ==============================================================
 
         /// <summary>
         ///     The rows of the Zen menu: length, sky, calendar, begin and back.
@@ -583,9 +583,9 @@ namespace Renrovia
 
             int dx = Controls.NavX();
             bool ok = Controls.Confirm();
-            if (Controls.PointerDown(out Vector2 pp))
+            if (Controls.PointerDown(out Vector2 ptrDown))
             {
-                int hit = hud.ItemAt(ScreenToCamLocal(pp), rows.Length);
+                int hit = hud.ItemAt(ScreenToCamLocal(ptrDown), rows.Length);
                 // A tap on the calendar row is ignored.
                 if (hit >= 0 && hit != 2)
                 {
