@@ -230,13 +230,13 @@ namespace Renrovia
 
         private void BuildEchoes()
         {
-            echoT = new Transform[3];
-            echoR = new MeshRenderer[3];
+            echoT = new Transform[EchoCount];
+            echoR = new MeshRenderer[EchoCount];
             echoBlock = new MaterialPropertyBlock();
             // Echoes hang off the dove's parent, not the body, so they hold the world poses they
             // were given instead of following the live body.
             Transform skinParent = transform.parent != null ? transform.parent : transform;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < EchoCount; i++)
             {
                 var e = new GameObject("Dove echo " + i);
                 e.transform.SetParent(skinParent, false);

@@ -168,7 +168,7 @@ namespace Renrovia
         }
 
         // Atlas cell width in UV space (8 cells across).
-        private const float InvCells = 1f / 8f;
+        private const float InvCells = 1f / Gfx.AtlasCells;
 
         // Burst helpers: callers need no RNG.
         public static void Burst(Vector2 pos, int n, Color c, float speedMin,

@@ -173,8 +173,7 @@ namespace Renrovia
                 // arrow pointing right
                 float d = Mathf.Abs(v - .5f);
                 float edge = .72f - d * .9f;
-                float a = Mathf.Clamp01((.11f - Mathf.Abs(u - edge)) * 50f) * Mathf.Clamp01((.46f - d) * 50f);
-                return a;
+                return Mathf.Clamp01((.11f - Mathf.Abs(u - edge)) * 50f) * Mathf.Clamp01((.46f - d) * 50f);
             }), 96, Vector4.zero);
             Coin = MakeSprite(Tex(128, 128, (u, v) =>
             {
@@ -256,8 +255,8 @@ namespace Renrovia
                                     float dx = Mathf.Abs(u - .5f), dy = Mathf.Abs(v - .5f);
                                     // Narrow arms from the min axis times 14, plus a small radial
                                     // hub so the centre stays solid.
-                                    float a2 = Mathf.Clamp01(1 - (Mathf.Min(dx, dy) * 14f + Mathf.Max(dx, dy) * 2)), hub = Mathf.Clamp01(1 - r * 2.5f);
-                                    a = Mathf.Max(a2, hub * hub); break;
+                                    float arms = Mathf.Clamp01(1 - (Mathf.Min(dx, dy) * 14f + Mathf.Max(dx, dy) * 2)), hub = Mathf.Clamp01(1 - r * 2.5f);
+                                    a = Mathf.Max(arms, hub * hub); break;
                                 }
                         }
                         // Atlas rows are AtlasCells*64 wide and cells sit side by side, so cell

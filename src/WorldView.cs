@@ -211,7 +211,7 @@ namespace Renrovia
                 // Path steps are spaced as if each lasted 1/240 s, and span covers about 0.30
                 // world units of path. At Speed 8 that is 0.30 / 8 × 240 = 9 steps; slower or
                 // faster paths never go below 3 steps.
-                int span = Mathf.Max(3, (int)(0.30f / Mathf.Max(1f, Speed) / (1f / 240f)));
+                int span = Mathf.Max(3, (int)(0.30f / Mathf.Max(1f, Speed) / (float)Flight.Step));
                 float tw = 1f + Kick * 0.3f;
                 for (int i = i0; i < i1 && used < GuideSegs; i += span)
                 {
@@ -334,7 +334,7 @@ namespace Renrovia
             // With this cap a single frame emits at most 8 particles, however large dt or the rate
             // becomes.
             if (weatherAcc > 8f) weatherAcc = 8f;        // hitch / editor-loop cap: no bursts
-            float halfH = 4.3f;                          // play-area vertical span (± the bounds)
+            float halfH = (float)Flight.Ceiling;         // play-area vertical span (± the bounds)
             while (weatherAcc >= 1f)
             {
                 weatherAcc -= 1f;
@@ -608,7 +608,7 @@ namespace Renrovia
         void UpdateBounds(float camX, float camY)
         {
             float width = halfW * 2 + 4f;
-            float edgeY = 4.3f, depth = 4.6f;
+            float edgeY = (float)Flight.Ceiling, depth = 4.6f;
             ceilFill.transform.position = new Vector3(camX, edgeY + depth * 0.5f, 0);
             ceilFill.transform.localScale = new Vector3(width, depth, 1);
             floorFill.transform.position = new Vector3(camX, -edgeY - depth * 0.5f, 0);
