@@ -201,22 +201,22 @@ namespace Renrovia
             EnsureFont();
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
-            var rt = go.AddComponent<BlockText>();
-            rt.Cell = cell;
-            rt.filter = go.AddComponent<MeshFilter>();
-            rt.meshRenderer = go.AddComponent<MeshRenderer>();
+            var bt = go.AddComponent<BlockText>();
+            bt.Cell = cell;
+            bt.filter = go.AddComponent<MeshFilter>();
+            bt.meshRenderer = go.AddComponent<MeshRenderer>();
             // Any additive Gfx material selects the shared additive text material; the passed
             // material is never assigned itself.
             bool additive = material != null && (material == Gfx.Add || material == Gfx.AddHot);
-            rt.meshRenderer.sharedMaterial = additive ? textAdd : textAlpha;  // ONE shared instance
-            rt.meshRenderer.sortingOrder = order;
-            rt.mesh = new Mesh { name = name };
+            bt.meshRenderer.sharedMaterial = additive ? textAdd : textAlpha;  // ONE shared instance
+            bt.meshRenderer.sortingOrder = order;
+            bt.mesh = new Mesh { name = name };
             // Marked dynamic because readouts rebuild it often.
-            rt.mesh.MarkDynamic();
-            rt.filter.sharedMesh = rt.mesh;
-            rt.block = new MaterialPropertyBlock();
-            all.Add(rt);
-            return rt;
+            bt.mesh.MarkDynamic();
+            bt.filter.sharedMesh = bt.mesh;
+            bt.block = new MaterialPropertyBlock();
+            all.Add(bt);
+            return bt;
         }
 
         /// <summary>Vertical gradient for text (e.g. warm→cool title). Re-baked only on change.</summary>

@@ -514,7 +514,7 @@ namespace Renrovia
             }
 
             // Count the catalog's songs; guest tracks are collected to be credited by name.
-            int unclisted = 0;
+            int ownSongs = 0;
             var vorath = new List<LevelEntry>();
             var creditedMusic = new HashSet<string>();
             foreach (var l in LevelCatalog.Load().Visible(false))
@@ -524,11 +524,11 @@ namespace Renrovia
                 // A song counts once, however many charts are written for it.
                 if (!creditedMusic.Add(l.music ?? l.id)) continue;
                 if (ArtistLinks.IsPelmevo(l.artist)) vorath.Add(l);
-                else unclisted++;
+                else ownSongs++;
             }
             L.Add(new Line("MUSIC", Style.Heading));
             L.Add(new Line("ZALTAVO", Style.Body));
-            L.Add(new Line(unclisted + " SONGS", Style.Dim));
+            L.Add(new Line(ownSongs + " SONGS", Style.Dim));
             L.Add(new Line("ZALTAVO ON SPOTIFY", "https://music.example/artist/studio-one", Icon.Spotify));
             L.Add(new Line("ZALTAVO ON INSTAGRAM", "https://social.example/studio-one/", Icon.Instagram));
             L.Add(new Line("", Style.Gap));

@@ -101,15 +101,15 @@ namespace Renrovia
             // Absent slots are re-probed every half second rather than every tick.
             int last = 0;
             // Starts far in the past so the very first tick probes all four slots.
-            long lastSlots = -10000;
+            long lastRescan = -10000;
             while (running)
             {
                 long now = sw.ElapsedMilliseconds;
                 // Between rescans, only slots that read successfully on the previous tick are
                 // polled.
                 int slots = connectedMask;
-                bool rescan = now - lastSlots > 500;
-                if (rescan) lastSlots = now;
+                bool rescan = now - lastRescan > 500;
+                if (rescan) lastRescan = now;
                 int mask = 0, lx = 0, ly = 0, live = 0, best = -1;
                 for (int i = 0; i < 4; i++)
                 {
