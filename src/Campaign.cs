@@ -259,12 +259,12 @@ namespace Renrovia
                     continue;
                 }
                 foreach (var s in SongsOf(w))
-                    if (by.TryGetValue(s, out var e3) && done.Add(s)) list.Add(e3);
+                    if (by.TryGetValue(s, out var e) && done.Add(s)) list.Add(e);
             }
             // This song leads the remaining songs. Everything else keeps its incoming order, and
             // the done set drops repeats.
             if (by.TryGetValue(FirstArcadeSong, out var first) && done.Add(first.id)) list.Add(first);
-            foreach (var e2 in entries) if (e2 != null && e2.id != null && done.Add(e2.id)) list.Add(e2);
+            foreach (var e in entries) if (e != null && e.id != null && done.Add(e.id)) list.Add(e);
             var lc = LevelCatalog.Load();
             for (int i = 0; i < list.Count; i++)
             {

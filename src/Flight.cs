@@ -28,7 +28,7 @@ namespace Renrovia
 
     public const int BoltWindow = 6;
 
-    public static double GFor(double speed) { return speed / 8.0; }
+    public static double GFor(double speed) { return speed / RefSpeed; }
     // Under 0.375 s a beat is felt as double-time.
     public static double FeelBeat(double beat) { return beat < 0.375 ? beat * 2.0 : beat; }
     /// <summary>
@@ -38,7 +38,7 @@ namespace Renrovia
     public static double GFor(double speed, double beat)
     { double fb = FeelBeat(beat); return speed / RefSpeed * (RefBeat / fb) * (RefBeat / fb); }
     private static double Gm(in Bird b) { return b.G > 0 ? b.G : 1.0; }
-    private static double Tm(in Bird b) { return b.Tk > 0 ? b.Tk : 1.0; }
+    private static double Tm(in Bird b) { return b.Slow > 0 ? b.Slow : 1.0; }
     public static double GFor(double speed, double beat, double slow)
     { double s = slow > 0 ? slow : 1.0; return GFor(speed / s, beat) * s * s; }
     public static double Radius(bool mini) { return mini ? 0.17 : 0.27; }
@@ -56,7 +56,7 @@ namespace Renrovia
       // in progress keeps its share of the new takeoff speed.
       if (b.G > 0) b.Vy *= g / s / (b.G / Tm(in b));   // preserve the player's fraction of the level's normal takeoff
       b.G = g;
-      b.Tk = s;
+      b.Slow = s;
     }
 
     public static double RingLaunch(in Bird bird, double beat, double ringY)

@@ -101,7 +101,7 @@ namespace Renrovia
                 G  = PathG != null && PathG[step] > 0 ? PathG[step] : 1.0,
                 SwoopV = (f & 4) != 0 ? Flight.SwoopVelocity(Map.Beat) : 0,
                 Held = (f & 8) != 0,
-                Tk = SlowAt(Flight.ToTime(step) + 0.0025),
+                Slow = SlowAt(Flight.ToTime(step) + 0.0025),
             };
         }
 

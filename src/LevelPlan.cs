@@ -181,7 +181,7 @@ namespace Renrovia
         public static double HumanBot(Level level, SongMap map, int reactMs, int noiseMs, int runs,
             System.Random rng, Dictionary<double, int> deathBars, out int cleared)
         {
-            const double stepSec = 1.0 / 240.0;
+            const double stepSec = Flight.Step;
             var sim = new RunSim(level);
             cleared = 0;
             double progress = 0;

@@ -237,7 +237,7 @@ namespace Renrovia
                 {
                     Used[hit.Index] = true;
                     // An orb gives 1.5 times the normal flap velocity.
-                    Flight.Flap(ref Bird, Flight.FlapVelocity(Level.Map.Beat, in Bird) * 1.5);
+                    Flight.Flap(ref Bird, Flight.FlapVelocity(Level.Map.Beat, in Bird) * Flight.OrbMultiplier);
                     Push(SimEventType.Orb, hit, x0);
                 }
                 else
@@ -251,7 +251,7 @@ namespace Renrovia
             byte zone = Level.ZoneAt(s);
             // Bit 4 of the zone marks a no-tap zone; outside a swoop the hold is set straight from
             // the target there.
-            if ((zone & 4) != 0 && Bird.SwoopV <= 0) Bird.Held = holdTarget;
+            if ((zone & Flight.ZoneGlide) != 0 && Bird.SwoopV <= 0) Bird.Held = holdTarget;
             Flight.Integrate(ref Bird, zone, Level.WireAt(s));
             // Step advances before collisions, so every check below uses the position after
             // integration.
@@ -261,7 +261,7 @@ namespace Renrovia
             float by = (float)Bird.Y;
             float br = (float)Flight.Radius(Bird.Mini);
             // The floor and ceiling sit at ±4.3, measured to the bird's edge and not its centre.
-            bool hit2 = by + br > 4.3 || by - br < -4.3;   // ceiling / floor
+            bool crashed = by + br > Flight.Ceiling || by - br < Flight.Floor;   // ceiling / floor
 
             // Notes left behind are missed.
             while (scanLo < ents.Count && ents[scanLo].Step < Step - 400)
@@ -302,7 +302,7 @@ namespace Renrovia
                         // a hit.
                         float ty = Math.Max(by, top), bb = Math.Min(by, bot);
                         if (ox * ox + (by - ty) * (by - ty) < br * br || ox * ox + (by - bb) * (by - bb) < br * br)
-                        { hit2 = true; DeathEnt = e.Index; }
+                        { crashed = true; DeathEnt = e.Index; }
                         break;
                     }
                     case EntKind.Saw:
@@ -312,15 +312,15 @@ namespace Renrovia
                         dx = x0 - sx; float dy = by - sy;
                         // The 0.86 factor shrinks the saw's hitbox to less than its full radius A.
                         float r = e.A * 0.86f + br;
-                        if (dx * dx + dy * dy < r * r) { hit2 = true; DeathEnt = e.Index; }
+                        if (dx * dx + dy * dy < r * r) { crashed = true; DeathEnt = e.Index; }
                         break;
                     }
                     case EntKind.Bolt:
                     {
                         // A bolt is live for 6 steps either side of its own step and spans ±A
                         // around its y.
-                        if (Math.Abs(Step - e.Step) <= 6 &&
-                            Math.Abs(by - e.Y) < e.A + br) { hit2 = true; DeathEnt = e.Index; }
+                        if (Math.Abs(Step - e.Step) <= Flight.BoltWindow &&
+                            Math.Abs(by - e.Y) < e.A + br) { crashed = true; DeathEnt = e.Index; }
                         break;
                     }
                     case EntKind.Note:
@@ -349,7 +349,7 @@ namespace Renrovia
             }
 
             // With Invincible set, hits still set DeathEnt but the bird does not die.
-            if (hit2 && !Invincible)
+            if (crashed && !Invincible)
             {
                 Alive = false;
                 Events.Add(new SimEvent { Type = SimEventType.Death, Ent = DeathEnt, Step = Step, X = x0, Y = by });

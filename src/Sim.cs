@@ -32,7 +32,7 @@ namespace Renrovia
         /// </summary>
         public double SwoopV;       // horizontal launch, multiplied into the forward clock
         public bool Held;           // flap button down; a swoop launches from a hold
-        public double Tk;
+        public double Slow;
     }
     public enum SimEventType
     {

@@ -67,9 +67,9 @@ public class TransitionController : MonoBehaviour {
         // Tiles are only ever added, never destroyed; extras beyond the current grid stay
         // disabled.
         for (int i = tiles.Count; i < needed; i++) {
-            var obj = Instantiate(
+            var tileObject = Instantiate(
                 transitionTilePrefab, sceneCamera.transform);
-            var tile = obj.GetComponent<SpriteRenderer>();
+            var tile = tileObject.GetComponent<SpriteRenderer>();
             tile.sortingOrder = TileOrder;
             tiles.Add(tile);
         }
