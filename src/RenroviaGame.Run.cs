@@ -77,7 +77,7 @@ namespace Renrovia
             // and drop tracking.
             rebased = true;
             rebasedMirror = true;
-            state = RenroviaGame.State.Playing;
+            state = State.Playing;
             stateTime = 0f;
             runStartStep = startStep;
             controlT = Flight.ToTime(startStep);
@@ -87,7 +87,7 @@ namespace Renrovia
             tapQueue.Clear();
             // The input counters are logged and then zeroed, so each log covers exactly one run's
             // worth of presses.
-            if (Controls.PressesFromEvents + Controls.PressesFromFallback > 0 && !(ManualClock))
+            if (Controls.PressesFromEvents + Controls.PressesFromFallback > 0 && !ManualClock)
             {
                 Debug.Log($"RENROVIA input since last start: {Controls.PressesFromEvents} presses, " +
                     $"{Controls.PressesFromFallback} recovered by the frame check, {Controls.StuckReleases} stuck releases fixed");
@@ -101,7 +101,7 @@ namespace Renrovia
             pendingTap = false;
             goShown = false;
             bool seamless = ZenSession.Seamless && ZenMode && ZenSession.Active
-                && !(partyRun) && !(practice);
+                && !partyRun && !practice;
             // The seamless flag is used up here, so only the very next start after a zen segue
             // skips the count-in.
             ZenSession.Seamless = false;
@@ -130,7 +130,7 @@ namespace Renrovia
                     Debug.Log($"RENROVIA zen seamless start: {levelEntry?.id} carried {carry} doves, drift {ZenSession.CarryDrift}");
                 }
             }
-            if (!(ManualClock))
+            if (!ManualClock)
             {
                 snd.SetLowPass(22000f, true);
                 // Without a segue the music lead-in is three counted beats plus 0.12 s plus any
@@ -209,12 +209,12 @@ namespace Renrovia
         {
             SchoolOnDeath();
             flock?.Scatter();
-            state = RenroviaGame.State.Dead;
+            state = State.Dead;
             stateTime = 0f;
             // The display time is frozen at the step of death, and Frame shows this while dead so
             // the world stops moving.
             frozenT = Flight.ToTime(Sim.Step);
-            if (!(ManualClock))
+            if (!ManualClock)
             {
                 snd.TapeStop(0.45f);
                 snd.Play("death", 0.95f, 1f);
@@ -252,7 +252,7 @@ namespace Renrovia
             PracticeLogDeath(percent);
             newBest = false;
             // Party runs are never recorded as failures in Progress.
-            bool counted = !(partyRun) && Progress.RunFailed(SaveId, practice, RunStats.From(Sim, Level, percent));
+            bool counted = !partyRun && Progress.RunFailed(SaveId, practice, RunStats.From(Sim, Level, percent));
             if (partyRun)
             {
                 foreach (PartyPlayer p in pp)
@@ -287,7 +287,7 @@ namespace Renrovia
         }
         private void Complete()
         {
-            state = RenroviaGame.State.Complete;
+            state = State.Complete;
             stateTime = 0f;
             // Autopilot with invincibility lets the bird keep flying through the rest of the music
             // after a clear.
@@ -295,10 +295,10 @@ namespace Renrovia
             Sim.Invincible = true;
             // A finished zen track segues into the next one with no fanfare over music that is
             // still going.
-            bool seguing = ZenMode && !(practice) && !(partyRun) && ZenSession.HasNext;
-            if (!(seguing))
+            bool seguing = ZenMode && !practice && !partyRun && ZenSession.HasNext;
+            if (!seguing)
             {
-                if (!(ManualClock))
+                if (!ManualClock)
                 {
                     snd.Play("complete", 0.9f, 1f);
                 }
@@ -366,7 +366,7 @@ namespace Renrovia
             {
                 DisplayModes.ToggleFullscreen();
             }
-            if (state == RenroviaGame.State.Playing && !(preroll))
+            if (state == State.Playing && !preroll)
             {
                 Progress.AddPlayTime(SaveId, Time.unscaledDeltaTime);
             }
@@ -383,8 +383,8 @@ namespace Renrovia
                 fpsN = 0;
             }
             snd.Tick();
-            Frame(Time.unscaledDeltaTime, snd.SongTime, !(autotest));
-            bool idle = state == RenroviaGame.State.Title || state == RenroviaGame.State.Paused || state == RenroviaGame.State.Complete;
+            Frame(Time.unscaledDeltaTime, snd.SongTime, !autotest);
+            bool idle = state == State.Title || state == State.Paused || state == State.Complete;
             if (Cursor.visible != idle)
             {
                 Cursor.visible = idle;
@@ -398,12 +398,12 @@ namespace Renrovia
             // jump.
             dt = Mathf.Min(dt, 0.1f);
             clock += dt;
-            if (state != RenroviaGame.State.Playing)
+            if (state != State.Playing)
             {
                 // Outside play, queued taps and presses are dropped; in Dead, presses are kept so
                 // a tap can trigger a retry.
                 tapQueue.Clear();
-                if (state != RenroviaGame.State.Dead)
+                if (state != State.Dead)
                 {
                     Controls.ClearPresses();
                 }
@@ -420,11 +420,11 @@ namespace Renrovia
             }
             switch (state)
             {
-                case RenroviaGame.State.Title: TickTitle(t, liveInput); break;
-                case RenroviaGame.State.Playing: TickPlaying(t, liveInput); break;
-                case RenroviaGame.State.Dead: TickDead(liveInput); break;
-                case RenroviaGame.State.Complete: TickComplete(t, liveInput); break;
-                case RenroviaGame.State.Paused: TickPaused(liveInput); break;
+                case State.Title: TickTitle(t, liveInput); break;
+                case State.Playing: TickPlaying(t, liveInput); break;
+                case State.Dead: TickDead(liveInput); break;
+                case State.Complete: TickComplete(t, liveInput); break;
+                case State.Paused: TickPaused(liveInput); break;
             }
             if (rebased)
             {
@@ -433,18 +433,18 @@ namespace Renrovia
                 last16 = int.MinValue;
                 lastDropCheck = t;
             }
-            double displayT = state == RenroviaGame.State.Dead ? frozenT : state == RenroviaGame.State.Paused ? lastT : t;
+            double displayT = state == State.Dead ? frozenT : state == State.Paused ? lastT : t;
             // Preroll covers the count-in, including a pause taken during it; the view is held at
             // the start time until the song reaches the moment control begins.
-            preroll = (state == RenroviaGame.State.Playing
-                || (state == RenroviaGame.State.Paused && pausedFrom == RenroviaGame.State.Playing))
+            preroll = (state == State.Playing
+                || (state == State.Paused && pausedFrom == State.Playing))
                 && !Sim.Autopilot && displayT < controlT;
             if (preroll)
             {
                 displayT = controlT;
             }
             // lastT is frozen while paused or dead, so a paused run shows the frame it stopped on.
-            if (state != RenroviaGame.State.Paused && state != RenroviaGame.State.Dead)
+            if (state != State.Paused && state != State.Dead)
             {
                 lastT = t;
             }
@@ -464,7 +464,7 @@ namespace Renrovia
             // Sim steps are 1/240 s each (0.0041666… s), so a song time of 2.0 s targets step 480;
             // the same divisor converts press times in TickPlaying and both must stay in step.
             int target = (int)Math.Floor(t / Flight.Step);
-            if (partyRun && (state == RenroviaGame.State.Playing || state == RenroviaGame.State.Complete))
+            if (partyRun && (state == State.Playing || state == State.Complete))
             {
                 PartyStep(target);
                 return;
@@ -485,13 +485,13 @@ namespace Renrovia
                 }
                 // Holding is never read under the manual clock or in autotest, so recorded and
                 // replayed input stays driven by taps alone.
-                bool hold = !(ManualClock) && !(autotest) && (tap || Controls.FlapHeld());
+                bool hold = !ManualClock && !autotest && (tap || Controls.FlapHeld());
                 RecordInput(Sim.Step, tap, hold);
                 Sim.Advance(tap, hold);
                 HandleEvents();
                 // Stop stepping as soon as an event moves the game out of Playing, Title or
                 // Complete, such as a death or a pause, so no input is consumed past that point.
-                if (!Sim.Alive || state != RenroviaGame.State.Playing && state != RenroviaGame.State.Title && state != RenroviaGame.State.Complete)
+                if (!Sim.Alive || state != State.Playing && state != State.Title && state != State.Complete)
                 {
                     break;
                 }
@@ -506,7 +506,7 @@ namespace Renrovia
             }
             if (songSelect.IsOpen)
             {
-                if (!(live))
+                if (!live)
                 {
                     return;
                 }
@@ -586,13 +586,13 @@ namespace Renrovia
             StepSim(t, false);
             // The title demo loops when it passes its end bar, or when the music has stopped for
             // over a second.
-            if (Sim.Step >= Level.StepAtBar(DemoEndBar) || !(ManualClock) && !snd.Running && stateTime > 1f)
+            if (Sim.Step >= Level.StepAtBar(DemoEndBar) || !ManualClock && !snd.Running && stateTime > 1f)
             {
                 int demoStart = Level.StepAtBar(DemoStartBar);
                 Sim.Reset(demoStart, 0);
                 Sim.Autopilot = true;
                 Sim.Invincible = true;
-                if (!(ManualClock))
+                if (!ManualClock)
                 {
                     snd.PlayFrom(Flight.ToTime(demoStart), 0.12);
                 }
@@ -605,11 +605,11 @@ namespace Renrovia
             }
             // The custom song flow runs only without live input; a fresh failure is logged once,
             // and under autotest the game then quits.
-            if (!live && customState != RenroviaGame.CustomState.None)
+            if (!live && customState != CustomState.None)
             {
                 RenroviaGame.CustomState before = customState;
                 TickCustom();
-                if (customState == RenroviaGame.CustomState.Failed && before != RenroviaGame.CustomState.Failed)
+                if (customState == CustomState.Failed && before != CustomState.Failed)
                 {
                     // A failed test in autotest mode is read from the log and the process ends,
                     // instead of parking forever behind the FAILED screen.
@@ -731,11 +731,11 @@ namespace Renrovia
                     case "PLAY":
                         Party.Active = false;
                         ZenSession.End();
-                        if (Songs.Count > 1 && !(CustomSong.Active))
+                        if (Songs.Count > 1 && !CustomSong.Active)
                         {
                             snd.Pause();
                             songSelect.Open(Songs, levelEntry, map, snd.Clip, false, DailyRemix.Active);
-                            if (!(songSelect.IsOpen))
+                            if (!songSelect.IsOpen)
                             {
                                 EnterTitle();
                             }
@@ -757,11 +757,11 @@ namespace Renrovia
                     case "PRACTICE":
                         Party.Active = false;
                         ZenSession.End();
-                        if (Songs.Count > 1 && !(CustomSong.Active))
+                        if (Songs.Count > 1 && !CustomSong.Active)
                         {
                             snd.Pause();
                             songSelect.Open(Songs, levelEntry, map, snd.Clip, true, DailyRemix.Active);
-                            if (!(songSelect.IsOpen))
+                            if (!songSelect.IsOpen)
                             {
                                 EnterTitle();
                             }
@@ -798,7 +798,7 @@ namespace Renrovia
             DailyRemix.Active = remix;
             // Without a reload the level already loaded is played in place; otherwise the choice
             // is saved and the scene is reloaded, with the run started after the load.
-            if (!(reload) || e == null)
+            if (!reload || e == null)
             {
                 flash = 0.6f;
                 flashColor = practiceMode ? WorldView.BigColor : Color.white;
@@ -816,7 +816,7 @@ namespace Renrovia
         private void TickPlaying(double t, bool live)
         {
             SchoolTestFall(t);
-            if (state != RenroviaGame.State.Playing)
+            if (state != State.Playing)
             {
                 return;
             }
@@ -835,8 +835,8 @@ namespace Renrovia
                 {
                     Debug.Log("RENROVIA paused: " + (pauseTapped ? "pause icon" : fellOff
                         ? "controller disconnected" : "pause button"));
-                    pausedFrom = RenroviaGame.State.Playing;
-                    state = RenroviaGame.State.Paused;
+                    pausedFrom = State.Playing;
+                    state = State.Paused;
                     pauseSel = 0;
                     snd.Pause();
                     Controls.StopRumble();
@@ -873,7 +873,7 @@ namespace Renrovia
                 }
                 PartyTakeInput(live);
                 StepSim(t, false);
-                if (state != RenroviaGame.State.Playing)
+                if (state != State.Playing)
                 {
                     return;
                 }
@@ -918,7 +918,7 @@ namespace Renrovia
             StepSim(t, false);
             ZenTick(t, Time.unscaledDeltaTime);
             EchoStep();
-            if (state != RenroviaGame.State.Playing)
+            if (state != State.Playing)
             {
                 return;
             }
@@ -1062,18 +1062,18 @@ namespace Renrovia
                 }
                 snd.Play("ui_select", 0.7f, 1f);
                 results.Hide();
-                if (Cards.LongHaul && !(practice) && NextInWorld(out LevelEntry next))
+                if (Cards.LongHaul && !practice && NextInWorld(out LevelEntry next))
                 {
                     LaunchPick(next, false, true);
                     return;
                 }
                 bool wasPractice = practice;
                 EnterTitle();
-                if (Songs.Count > 1 && !(CustomSong.Active) && !(ManualClock))
+                if (Songs.Count > 1 && !CustomSong.Active && !ManualClock)
                 {
                     snd.Pause();
                     songSelect.Open(Songs, levelEntry, map, snd.Clip, wasPractice, DailyRemix.Active);
-                    if (!(songSelect.IsOpen))
+                    if (!songSelect.IsOpen)
                     {
                         EnterTitle();
                     }
