@@ -445,8 +445,8 @@ namespace Renrovia
             AddWing(new Vector2(-0.02f, 0.10f), farAngle, 0.82f, dark, dark * 0.9f);
 
             // Tail: two overlapping wedges.
-            Tri(new Vector2(-0.280f, 0.02f), new Vector2(-0.620000f, 0.160f), new Vector2(-0.660f, 0f), body, white, body);
-            Tri(new Vector2(-0.280f, 0f), new Vector2(-0.660f, 0f), new Vector2(-0.580000f, -0.140000f), body, dark, dark);
+            Tri(new Vector2(-0.280f, 0.02f), new Vector2(-0.620f, 0.160f), new Vector2(-0.660f, 0f), body, white, body);
+            Tri(new Vector2(-0.280f, 0f), new Vector2(-0.660f, 0f), new Vector2(-0.580f, -0.140f), body, dark, dark);
 
             // Body: fan from the hub around BodyOutline; points above the midline are lit.
             Vector2 hub = new Vector2(0.02f, 0.03f);
