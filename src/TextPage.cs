@@ -281,7 +281,7 @@ namespace Renrovia
                     float y = winTop + ys[i] + scroll;
                     // Only links within the window are candidates: not above its top margin and
                     // not down in the hint area near the bottom.
-                    if (Mathf.Abs(y) >= best || y >= winTop + 0.3f || y <= -halfH + 0.7f) continue;
+                    if (Mathf.Abs(y) >= best || OutsideWindow(y)) continue;
                     best = Mathf.Abs(y); focus = i;
                 }
                 if (focus >= 0) { Sfx?.Invoke("ui_select", 0.7f); ArtistLinks.Open(lines[focus].Url); }
@@ -359,6 +359,9 @@ namespace Renrovia
             return new Vector2(l.x, l.y);
         }
 
+        // A link row at y is outside the window: above its top margin, or down in the hint area.
+        bool OutsideWindow(float y) => y >= winTop + 0.3f || y <= -halfH + 0.7f;
+
         int LinkAt(Vector2 p)
         {
             for (int i = 0; i < lines.Count && i < pool.Count && i < ys.Count; i++)
@@ -366,7 +369,7 @@ namespace Renrovia
                 if (lines[i].Style != Style.Link || string.IsNullOrEmpty(lines[i].Url)) continue;
                 float y = winTop + ys[i] + scroll;
                 // Only a row inside the content window is drawn, so only such a row can be hit.
-                if (y >= winTop + 0.3f || y <= -halfH + 0.7f) continue;
+                if (OutsideWindow(y)) continue;
                 if (Mathf.Abs(p.y - y) < 0.32f && p.x > linkLeft - 0.2f && p.x < linkLeft + 0.62f + pool[i].Width + 0.2f)
                     return i;
             }
