@@ -62,9 +62,9 @@ namespace Renrovia
     public static double RingLaunch(in Bird bird, double beat, double ringY)
     {
       double u = FlapVelocity(beat, in bird) * RingMultiplier, g = Gravity * Gm(in bird), d = (ringY - bird.Y) * bird.Grav;
-      double disc = u * u - 2.0 * g * d;
-      // This is the speed left at ringY, from v² = u² - 2gd. If the dove cannot reach that height,
-      // it returns 0.
+      double disc = u * u + 2.0 * g * d;
+      // This is the speed that the ring's launch (u from ringY) has at the dove's height, from
+      // v² = u² + 2gd. Where that launch never reaches the dove's height, it returns 0.
       return disc > 0 ? Math.Sqrt(disc) : 0;
     }
 

@@ -94,14 +94,14 @@ namespace Renrovia.Tests
         }
 
         [Fact]
-        public void Ring_LaunchesWithTheSpeedLeftAtItsHeight()
+        public void Ring_LaunchesWithTheSpeedOfItsOwnLaunchAtTheDovesHeight()
         {
             double beat = Flight.RefBeat;
             var b = new Bird { Grav = 1, Y = 0 };
             double u = Flight.FlapVelocity(beat, in b) * Flight.RingMultiplier;
             Assert.Equal(u, Flight.RingLaunch(in b, beat, 0), 9);
-            Assert.Equal(System.Math.Sqrt(u * u - 2 * Flight.Gravity * 0.5), Flight.RingLaunch(in b, beat, 0.5), 9);
-            Assert.Equal(0.0, Flight.RingLaunch(in b, beat, 50));   // out of reach above the dove
+            Assert.Equal(System.Math.Sqrt(u * u - 2 * Flight.Gravity * 0.5), Flight.RingLaunch(in b, beat, -0.5), 9);
+            Assert.Equal(0.0, Flight.RingLaunch(in b, beat, -50));   // the ring's launch never reaches the dove
         }
 
         [Theory]
